@@ -5,6 +5,7 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using Belverel.SQLTools.Common;
 
 namespace Belverel.SQLTools.Compiler
 {
