@@ -51,7 +51,7 @@ namespace Belverel.Framework.Xml
         {
             // The file overloads open the file directly. The reader is closed after the walk
             // returns normally.
-            XmlReader r = new XmlTextReader(fileName);
+            XmlReader r = new XmlTextReader(fileName) { XmlResolver = null };
             WalkXml(r, callback);
             r.Close();
         }
@@ -75,7 +75,7 @@ namespace Belverel.Framework.Xml
         /// <param name="callback"></param>
         public void WalkXml(string fileName, WalkCallback callback)
         {
-            XmlReader r = new XmlTextReader(fileName);
+            XmlReader r = new XmlTextReader(fileName) { XmlResolver = null };
             WalkXml(r, callback);
             r.Close();
         }
