@@ -1,0 +1,24 @@
+/*
+ * The SOAP-encoded enumerations that the message types of SmsSvs.cs use. action holds the
+ * service-indication actions of WAP push; the values of DataFormat are not known here, and no
+ * task sets a SmartMessage.
+ */
+namespace Belverel.Backup.SmsSvs
+{
+	[System.Xml.Serialization.SoapTypeAttribute("action", "http://www.csoft.co.uk/dtd/sendsms4.xsd")]
+	internal enum action {
+		[System.Xml.Serialization.SoapEnumAttribute("signal-none")]
+		signalnone,
+		[System.Xml.Serialization.SoapEnumAttribute("signal-low")]
+		signallow,
+		[System.Xml.Serialization.SoapEnumAttribute("signal-medium")]
+		signalmedium,
+		[System.Xml.Serialization.SoapEnumAttribute("signal-high")]
+		signalhigh,
+		delete,
+	}
+
+	[System.Xml.Serialization.SoapTypeAttribute("DataFormat", "http://www.csoft.co.uk/dtd/sendsms4.xsd")]
+	internal enum DataFormat {
+	}
+}
