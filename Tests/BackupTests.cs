@@ -102,6 +102,20 @@ namespace Belverel.SQLTools.Tests
         }
 
         [Fact]
+        public void SendsFilesByFtpAndReceivesThemBack()
+        {
+            // Needs the FTP server that .ci/run starts on port 2121, with an anonymous upload folder.
+            int failed = Run(
+                "<Task name=\"FtpSend\"><NVCollection>" + NV("WorkDir", dir + "/src") + NV("FtpServer", "localhost") +
+                NV("FtpPort", "2121") + NV("FtpUsername", "anonymous") + NV("FtpPassword", "") + NV("FtpDirectory", "belverel") + "</NVCollection>" +
+                "<OnSuccess><Task name=\"FtpReceive\"><NVCollection>" + NV("WorkDir", dir + "/got") + NV("FileMask", "*.bak") + "</NVCollection></Task></OnSuccess></Task>");
+
+            Assert.Equal(0, failed);
+            Assert.Equal(new[] { "a.bak" }, Directory.GetFiles(Path.Combine(dir, "got")).Select(Path.GetFileName));
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(dir, "got", "a.bak")));
+        }
+
+        [Fact]
         public void HttpRequestSucceedsOnlyFor200()
         {
             var listener = new HttpListener();

@@ -23,7 +23,11 @@ public class FtpClient
     public string Username { get; set; }
     public string Password { get; set; }
     public int Port { get; set; } = 21;
-    public bool VerboseDebugging { get; set; }
+    public bool VerboseDebugging
+    {
+        get { return client.Config.LogToConsole; }
+        set { client.Config.LogToConsole = value; }
+    }
 
     public bool BinaryMode
     {
@@ -59,7 +63,7 @@ public class FtpClient
 
     public string[] GetFileList(string mask)
     {
-        return client.GetListing(mask, FtpListOption.ForceList | FtpListOption.NoPath)
+        return client.GetListing(mask, FtpListOption.ForceList)
             .Where(item => item.Type == FtpObjectType.File).Select(item => item.Input).ToArray();
     }
 
