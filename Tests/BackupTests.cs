@@ -116,6 +116,42 @@ namespace Belverel.SQLTools.Tests
         }
 
         [Fact]
+        public void SendsAnSmsThroughTheWebServiceAtSmsUrl()
+        {
+            var listener = new HttpListener();
+            int port = new Random().Next(40000, 60000);
+            listener.Prefixes.Add(String.Format("http://127.0.0.1:{0}/", port));
+            listener.Start();
+            string request = null;
+            listener.BeginGetContext(result =>
+            {
+                var context = listener.EndGetContext(result);
+                request = new StreamReader(context.Request.InputStream).ReadToEnd();
+                byte[] reply = Encoding.UTF8.GetBytes(
+                    "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>" +
+                    "<m:SubmitMessageResponse xmlns:m=\"http://www.csoft.co.uk/dtd/sendsms4.xsd\"><Report>Sent</Report>" +
+                    "<MessageIdentifier>7</MessageIdentifier><Text>ok</Text></m:SubmitMessageResponse></soap:Body></soap:Envelope>");
+                context.Response.ContentType = "text/xml; charset=utf-8";
+                context.Response.OutputStream.Write(reply, 0, reply.Length);
+                context.Response.Close();
+            }, null);
+            try
+            {
+                int failed = Run("<Task name=\"CSoftSMS\"><NVCollection>" + NV("SmsUrl", "http://127.0.0.1:" + port + "/sendsms4") +
+                    NV("SmsUsername", "user") + NV("SmsPin", "1234") + NV("SmsMessage", "Backup on $MACHINE$ done") + NV("SmsNumber", "447700900123") +
+                    "</NVCollection></Task>");
+
+                Assert.Equal(0, failed);
+                Assert.Contains("447700900123", request);
+                Assert.Contains("Backup on " + Environment.MachineName + " done", request);
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
+        [Fact]
         public void HttpRequestSucceedsOnlyFor200()
         {
             var listener = new HttpListener();

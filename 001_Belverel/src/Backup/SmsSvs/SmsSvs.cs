@@ -23,7 +23,7 @@ namespace Belverel.Backup.SmsSvs
 	[System.Diagnostics.DebuggerStepThroughAttribute()]
 	[System.ComponentModel.DesignerCategoryAttribute("code")]
 	[System.Web.Services.WebServiceBindingAttribute(Name="ServiceBinding", Namespace="http://www.csoft.co.uk/dtd/sendsms4.wsdl")]
-	internal class Service : System.Web.Services.Protocols.SoapHttpClientProtocol {
+	public class Service : System.Web.Services.Protocols.SoapHttpClientProtocol {
     
 		public Service() {
 			// The endpoint is fixed here; callers can set Url afterwards to reach another
@@ -196,7 +196,7 @@ namespace Belverel.Backup.SmsSvs
 	/// they are always sent, as 0 when unset.
 	/// </summary>
 	[System.Xml.Serialization.SoapTypeAttribute("Recipient", "http://www.csoft.co.uk/dtd/sendsms4.xsd")]
-	internal class Recipient {
+	public class Recipient {
     
 		public string SendTo;
     
@@ -216,7 +216,7 @@ namespace Belverel.Backup.SmsSvs
 	/// serialized.
 	/// </summary>
 	[System.Xml.Serialization.SoapTypeAttribute("SendOptions", "http://www.csoft.co.uk/dtd/sendsms4.xsd")]
-	internal class SendOptions {
+	public class SendOptions {
     
 		public System.DateTime SendTimeAbsolute;
     
@@ -227,7 +227,7 @@ namespace Belverel.Backup.SmsSvs
 	/// Four strings that the proxy only copies in and out.
 	/// </summary>
 	[System.Xml.Serialization.SoapTypeAttribute("Reserved", "http://www.csoft.co.uk/dtd/sendsms4.xsd")]
-	internal class Reserved {
+	public class Reserved {
     
 		public string Field1;
     
@@ -243,7 +243,7 @@ namespace Belverel.Backup.SmsSvs
 	/// type.
 	/// </summary>
 	[System.Xml.Serialization.SoapTypeAttribute("item", "http://www.csoft.co.uk/dtd/sendsms4.xsd")]
-	internal class item {
+	public class item {
     
 		public string pcdata;
     
@@ -252,7 +252,7 @@ namespace Belverel.Backup.SmsSvs
 	}
 
 	[System.Xml.Serialization.SoapTypeAttribute("info", "http://www.csoft.co.uk/dtd/sendsms4.xsd")]
-	internal class info {
+	public class info {
     
 		public item[] item;
 	}
@@ -262,7 +262,7 @@ namespace Belverel.Backup.SmsSvs
 	/// since C# names cannot contain hyphens; href is typed anyURI.
 	/// </summary>
 	[System.Xml.Serialization.SoapTypeAttribute("indication", "http://www.csoft.co.uk/dtd/sendsms4.xsd")]
-	internal class indication {
+	public class indication {
     
 		[System.Xml.Serialization.SoapElementAttribute(DataType="anyURI")]
 		public string href;
@@ -284,7 +284,7 @@ namespace Belverel.Backup.SmsSvs
 	/// Holds one indication and an array of info, and is nested in WAPPush.
 	/// </summary>
 	[System.Xml.Serialization.SoapTypeAttribute("si", "http://www.csoft.co.uk/dtd/sendsms4.xsd")]
-	internal class si {
+	public class si {
     
 		public indication indication;
     
@@ -296,7 +296,7 @@ namespace Belverel.Backup.SmsSvs
 	/// of long still fit.
 	/// </summary>
 	[System.Xml.Serialization.SoapTypeAttribute("SimplePush", "http://www.csoft.co.uk/dtd/sendsms4.xsd")]
-	internal class SimplePush {
+	public class SimplePush {
     
 		[System.Xml.Serialization.SoapElementAttribute(DataType="positiveInteger")]
 		public string LibraryNumber;
@@ -305,7 +305,7 @@ namespace Belverel.Backup.SmsSvs
 	}
 
 	[System.Xml.Serialization.SoapTypeAttribute("WAPPush", "http://www.csoft.co.uk/dtd/sendsms4.xsd")]
-	internal class WAPPush {
+	public class WAPPush {
     
 		public SimplePush SimplePush;
     
@@ -317,7 +317,7 @@ namespace Belverel.Backup.SmsSvs
 	/// written as hexBinary, two hex digits per byte, so {0x0A, 0xFF} becomes 0AFF.
 	/// </summary>
 	[System.Xml.Serialization.SoapTypeAttribute("SMS-SUBMIT-PDU", "http://www.csoft.co.uk/dtd/sendsms4.xsd")]
-	internal class SMSSUBMITPDU {
+	public class SMSSUBMITPDU {
     
 		[System.Xml.Serialization.SoapElementAttribute(DataType="hexBinary")]
 		public byte[] DataCodingScheme;
@@ -336,7 +336,7 @@ namespace Belverel.Backup.SmsSvs
 	/// Data is written as hexBinary and LibraryNumber as a positiveInteger string.
 	/// </summary>
 	[System.Xml.Serialization.SoapTypeAttribute("SmartMessage", "http://www.csoft.co.uk/dtd/sendsms4.xsd")]
-	internal class SmartMessage {
+	public class SmartMessage {
     
 		[System.Xml.Serialization.SoapElementAttribute(DataType="positiveInteger")]
 		public string LibraryNumber;
@@ -352,7 +352,7 @@ namespace Belverel.Backup.SmsSvs
 	/// PictureMessage and GroupGraphic.
 	/// </summary>
 	[System.Xml.Serialization.SoapTypeAttribute("Message", "http://www.csoft.co.uk/dtd/sendsms4.xsd")]
-	internal class Message {
+	public class Message {
     
 		public string TextMessage;
     

@@ -1,12 +1,13 @@
 /*
  * The SOAP-encoded enumerations that the message types of SmsSvs.cs use. action holds the
- * service-indication actions of WAP push; the values of DataFormat are not known here, and no
- * task sets a SmartMessage.
+ * service-indication actions of WAP push. The schema's values of DataFormat are not known here;
+ * Binary, for the hexBinary Data, lets the serialiser map the type, and no task sets a
+ * SmartMessage.
  */
 namespace Belverel.Backup.SmsSvs
 {
 	[System.Xml.Serialization.SoapTypeAttribute("action", "http://www.csoft.co.uk/dtd/sendsms4.xsd")]
-	internal enum action {
+	public enum action {
 		[System.Xml.Serialization.SoapEnumAttribute("signal-none")]
 		signalnone,
 		[System.Xml.Serialization.SoapEnumAttribute("signal-low")]
@@ -19,6 +20,7 @@ namespace Belverel.Backup.SmsSvs
 	}
 
 	[System.Xml.Serialization.SoapTypeAttribute("DataFormat", "http://www.csoft.co.uk/dtd/sendsms4.xsd")]
-	internal enum DataFormat {
+	public enum DataFormat {
+		Binary,
 	}
 }
