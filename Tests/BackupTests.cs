@@ -118,10 +118,8 @@ namespace Belverel.SQLTools.Tests
         [Fact]
         public void SendsAnSmsThroughTheWebServiceAtSmsUrl()
         {
-            var listener = new HttpListener();
-            int port = new Random().Next(40000, 60000);
-            listener.Prefixes.Add(String.Format("http://127.0.0.1:{0}/", port));
-            listener.Start();
+            int port;
+            var listener = Listen(out port);
             string request = null;
             listener.BeginGetContext(result =>
             {
@@ -154,10 +152,8 @@ namespace Belverel.SQLTools.Tests
         [Fact]
         public void HttpRequestSucceedsOnlyFor200()
         {
-            var listener = new HttpListener();
-            int port = new Random().Next(20000, 40000);
-            listener.Prefixes.Add(String.Format("http://127.0.0.1:{0}/", port));
-            listener.Start();
+            int port;
+            var listener = Listen(out port);
             listener.BeginGetContext(Answer, listener);
             try
             {
@@ -170,6 +166,15 @@ namespace Belverel.SQLTools.Tests
             {
                 listener.Close();
             }
+        }
+
+        private static HttpListener Listen(out int port)
+        {
+            var listener = new HttpListener();
+            port = new Random().Next(20000, 60000);
+            listener.Prefixes.Add(String.Format("http://127.0.0.1:{0}/", port));
+            listener.Start();
+            return listener;
         }
 
         private static void Answer(IAsyncResult result)
