@@ -63,6 +63,29 @@ namespace Belverel.SQLTools.Tests
         }
 
         [Fact]
+        public void DeleteFilesKeepsAFolderThatStillHoldsASubfolder()
+        {
+            int failed = Run("<Task name=\"DeleteFiles\"><NVCollection>" + NV("WorkDir", dir + "/src") + NV("FileMask", "*") +
+                NV("Recurse", "False") + "</NVCollection></Task>");
+
+            Assert.Equal(0, failed);
+            Assert.Equal(new[] { Path.Combine(dir, "src", "sub") }, Directory.GetFileSystemEntries(Path.Combine(dir, "src")));
+        }
+
+        [Fact]
+        public void CompressFilesNamesEntriesWholeWhenWorkDirEndsInASeparator()
+        {
+            Assert.Equal(0, Run("<Task name=\"CompressFiles\"><NVCollection>" + NV("WorkDir", dir + "/src/") +
+                NV("ZipFileName", "out.zip") + NV("FileMask", "*.bak") + "</NVCollection></Task>"));
+
+            using (var zip = new Belverel.ZipLib.Zip.ZipInputStream(File.OpenRead(Path.Combine(dir, "src", "out.zip"))))
+            {
+                Assert.Equal("a.bak", zip.GetNextEntry().Name);
+                Assert.Equal("sub/b.bak", zip.GetNextEntry().Name);
+            }
+        }
+
+        [Fact]
         public void AFailingTaskRunsItsOnFailTasksAndIsCounted()
         {
             // CompressFiles lacks ZipFileName; RunProgram, given no Program, returns -1 and counts too.

@@ -73,8 +73,8 @@ namespace Belverel.Backup
                 // comparison is exact and case-sensitive.
                 if (string.Compare(filePath, zipFileName) != 0)
                 {
-                    // Each file gets at most four attempts, and each failure is followed by a
-                    // one-second pause.
+                    // Each file gets at most five attempts, each failure but the last followed by
+                    // a one-second pause; the last failure is rethrown and fails the task.
                     int retryCounter = 4;
                     do
                     {
@@ -98,7 +98,7 @@ namespace Belverel.Backup
                             continue;
                         }
                         break;
-                    } while (retryCounter > 0); 
+                    } while (retryCounter >= 0); 
                 }
 			}
             
@@ -120,9 +120,9 @@ namespace Belverel.Backup
 
 			using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read))
 			{
-				// Entry names are relative to the top folder and use forward slashes: root C:\Work
+				// Entry names are relative to the top folder and use forward slashes: root C:\Work\
 				// and file C:\Work\sub\a.bak give sub/a.bak.
-				string entryPath = fileName.Substring(path.Length + 1).Replace(@"\","/");
+				string entryPath = fileName.Substring(path.TrimEnd('\\', '/').Length + 1).Replace(@"\","/");
 
 				// Create the Entry
 				ZipLib.Zip.ZipEntry ent = new ZipLib.Zip.ZipEntry( entryPath );

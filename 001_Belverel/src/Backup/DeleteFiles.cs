@@ -71,10 +71,9 @@ namespace Belverel.Backup
                     }
                 }
 
-                // The test counts all files, not only those matching the mask, so a folder that
-                // keeps non-matching files stays; Directory.Delete without recursion also needs
-                // every subfolder to be gone already.
-                if (Directory.GetFiles(srcPath).Length == 0)
+                // The test counts all entries, not only files matching the mask, so a folder that
+                // keeps non-matching files or any subfolder stays.
+                if (Directory.GetFileSystemEntries(srcPath).Length == 0)
                 {
                     Directory.Delete(srcPath);
                 }

@@ -122,9 +122,9 @@ namespace Belverel.Backup
 								
 							// The target name is bracket-quoted with ] doubled, so a]b becomes
 							// [a]]b].
-							string commandString = String.Format("RESTORE DATABASE [{0}] FROM {1} WITH  ", databaseName.Replace("]", "]]"), dumpDevice) ;
+							string commandString = String.Format("RESTORE DATABASE [{0}] FROM {1} WITH  ", databaseName.Replace("]", "]]"), QuoteName(dumpDevice)) ;
 
-							using (SqlCommand cmdHeader = new System.Data.SqlClient.SqlCommand(String.Format("RESTORE FILELISTONLY FROM {0} WITH FILE= {1}", dumpDevice, setNo), database))
+							using (SqlCommand cmdHeader = new System.Data.SqlClient.SqlCommand(String.Format("RESTORE FILELISTONLY FROM {0} WITH FILE= {1}", QuoteName(dumpDevice), setNo), database))
 							{
 								cmdHeader.CommandType = CommandType.Text;
 								using(SqlDataReader drHeader = cmdHeader.ExecuteReader())
@@ -180,9 +180,10 @@ namespace Belverel.Backup
 							{
 								try
 								{
-									using (SqlCommand cmdDevice = new System.Data.SqlClient.SqlCommand(String.Format("sp_dropdevice N'{0}', NULL", dumpDevice), database))
+									using (SqlCommand cmdDevice = new System.Data.SqlClient.SqlCommand("EXEC sp_dropdevice @devname, NULL", database))
 									{
 										cmdDevice.CommandType = CommandType.Text;
+										cmdDevice.Parameters.AddWithValue("@devname", dumpDevice);
 										cmdDevice.ExecuteNonQuery();
 									}
 								}
@@ -306,7 +307,7 @@ namespace Belverel.Backup
 		{
 			int retVal = 0;
 
-			using (SqlCommand cmdHeader = new System.Data.SqlClient.SqlCommand(String.Format("RESTORE HEADERONLY FROM {0}", dumpDevice), theDatabase))
+			using (SqlCommand cmdHeader = new System.Data.SqlClient.SqlCommand(String.Format("RESTORE HEADERONLY FROM {0}", QuoteName(dumpDevice)), theDatabase))
 			{
 				
 				cmdHeader.CommandType = CommandType.Text;
@@ -385,9 +386,10 @@ namespace Belverel.Backup
 				{
 					try
 					{
-						using (SqlCommand cmdDevice = new System.Data.SqlClient.SqlCommand(String.Format("sp_dropdevice N'{0}', NULL", dumpDevice), theDatabase))
+						using (SqlCommand cmdDevice = new System.Data.SqlClient.SqlCommand("EXEC sp_dropdevice @devname, NULL", theDatabase))
 						{
 							cmdDevice.CommandType = CommandType.Text;
+							cmdDevice.Parameters.AddWithValue("@devname", dumpDevice);
 							cmdDevice.ExecuteNonQuery();
 						}
 					}
@@ -404,7 +406,7 @@ namespace Belverel.Backup
 		{
 			string retVal = string.Empty;
 
-			using (SqlCommand cmdHeader = new System.Data.SqlClient.SqlCommand(String.Format("RESTORE HEADERONLY FROM {0} WITH FILE={1}", dumpDevice, fileNo), theDatabase))
+			using (SqlCommand cmdHeader = new System.Data.SqlClient.SqlCommand(String.Format("RESTORE HEADERONLY FROM {0} WITH FILE={1}", QuoteName(dumpDevice), fileNo), theDatabase))
 			{
 				
 				cmdHeader.CommandType = CommandType.Text;
