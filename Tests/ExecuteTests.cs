@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Xml;
@@ -12,8 +13,9 @@ namespace Belverel.SQLTools.Tests
 {
     /// <summary>
     /// Runs Belverel.SQLTools.Execute as its users do: saved connections in settings.xml, a script
-    /// file, and the -s -d -t -l options. Needs the PostgreSQL database belverel_test, reached as
-    /// the current user over the local socket (.ci/run makes it).
+    /// file, and the -s -d -t -l options; then the Postgres and SQLite providers' own classes.
+    /// Needs the PostgreSQL database belverel_test, reached as the current user over the local
+    /// socket (.ci/run makes it). SQLite databases are opened behind the licence check.
     /// </summary>
     public class ExecuteTests : IDisposable
     {
@@ -130,6 +132,103 @@ namespace Belverel.SQLTools.Tests
         {
             Assert.Equal(-1, Run(out var output, "-slite", "-dmain", Script("create table t (id int)")));
             Assert.Contains("Object reference not set", output);
+        }
+
+        private SqlDatabase Postgres(string setup)
+        {
+            var database = postgres.GetServer().Databases["belverel_test"];
+            database.ExecuteSqlInTransaction(30, setup, true, null, null);
+            return database;
+        }
+
+        private SqlDatabase SqLite(string setup)
+        {
+            var database = new SqLiteSqlDatabase(new SqLiteSqlServerConnection { FileName = Path.Combine(dir, "lite.db") }, "main");
+            database.ExecuteSqlInTransaction(30, setup, true, null, null);
+            return database;
+        }
+
+        [Fact]
+        public void PostgresIndexesScriptTheirKindAndDropAndCreateAgain()
+        {
+            var database = Postgres("drop table if exists ix_test\nGO\ncreate table ix_test (id int primary key, name text)\nGO\ncreate index ix_test_name on ix_test (name)");
+            var indexes = ((SqlTable)database.UserTables["ix_test"]).Indexes;
+
+            Assert.Contains("PRIMARY KEY (id)", indexes["ix_test_pkey"].ScriptCreate());
+            var index = indexes["ix_test_name"];
+            database.ExecuteSqlInTransaction(30, index.ScriptDrop(), true, null, null);
+            Assert.Equal(0L, Scalar("select count(*) from pg_indexes where indexname = 'ix_test_name'"));
+            database.ExecuteSqlInTransaction(30, index.ScriptCreate(), true, null, null);
+            Assert.Equal(1L, Scalar("select count(*) from pg_indexes where indexname = 'ix_test_name'"));
+        }
+
+        [Fact]
+        public void PostgresNewTableTakesATypeNoColumnUsesYet()
+        {
+            var database = Postgres("drop table if exists uuid_test");
+            var table = database.CreateNewTable(database, -1, null, "uuid_test");
+            table.Columns.Add(table.CreateNewColumn(database, 1, "id", "uuid", 0, 0, false));
+            table.Columns.Add(table.CreateNewColumn(database, 2, "name", "character varying", 1, 20, false));
+
+            database.ExecuteSqlInTransaction(30, table.ScriptCreate(), true, null, null);
+
+            Assert.Equal("character varying", Scalar("select data_type from information_schema.columns where table_name = 'uuid_test' and column_name = 'name'"));
+        }
+
+        [Fact]
+        public void PostgresFailedRunLeavesNoMessageHandlerBehind()
+        {
+            var database = Postgres("select 1");
+            int first = 0, second = 0;
+            Assert.ThrowsAny<Exception>(() => database.ExecuteSqlInTransaction(30, "select * from no_such_table", true, null, (text, severity) => first++));
+            var before = first;
+
+            database.ExecuteSql(30, "select 1", null, (text, severity) => second++);
+
+            Assert.Equal(before, first);
+            Assert.True(second > 0);
+        }
+
+        [Fact]
+        public void AFailedWriteFromAnEditedDataSetIsLeftOnItsRow()
+        {
+            Postgres("drop table if exists edit_test\nGO\ncreate table edit_test (id int primary key, name text check (name <> 'bad'))\nGO\ninsert into edit_test values (1, 'a')");
+            var dataset = new PostgresClientDataSet(postgres.GetServer().Databases["belverel_test"]);
+            using (var conn = (IDbConnection)postgres.GetConnection("belverel_test"))
+                dataset.Execute(conn, "select * from public.edit_test");
+
+            var bad = dataset.Table.Rows.Add(2, "bad");
+            var good = dataset.Table.Rows.Add(3, "c");
+
+            Assert.Contains("edit_test_name_check", bad.RowError);
+            Assert.Equal(DataRowState.Added, bad.RowState);
+            Assert.False(good.HasErrors);
+            Assert.Equal(2L, Scalar("select count(*) from edit_test"));
+        }
+
+        [Fact]
+        public void SqLiteNewTableScriptsItsColumnsAndIndexesDrop()
+        {
+            var database = SqLite("create table other (id int)");
+            var table = database.CreateNewTable(database, -1, null, "people");
+            var id = table.CreateNewColumn(database, 1, "id", "integer", 0, 0, true);
+            id.PrimaryKey = true;
+            var name = table.CreateNewColumn(database, 2, "name", "varchar", 0, 20, false);
+            name.Default = new SqlDefault(database, -1, string.Empty, "'x'");
+            table.Columns.Add(id);
+            table.Columns.Add(name);
+
+            database.ExecuteSqlInTransaction(30, table.ScriptCreate() + "create index ix_people_name on people (name)", true, null, null);
+            database.Refresh();
+
+            var created = (SqlTable)database.UserTables["people"];
+            var column = (SqlColumn)created.Columns["name"];
+            Assert.Equal(new object[] { "varchar", 20, false, "x" }, new object[] { column.DataTypeName, column.Length, column.Nullable, column.Default.Default });
+            Assert.True(((SqlColumn)created.Columns["id"]).PrimaryKey);
+
+            database.ExecuteSqlInTransaction(30, created.Indexes["ix_people_name"].ScriptDrop(), true, null, null);
+            database.Refresh();
+            Assert.Empty(((SqlTable)database.UserTables["people"]).Indexes);
         }
     }
 }

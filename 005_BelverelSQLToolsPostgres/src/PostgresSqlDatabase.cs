@@ -185,8 +185,8 @@ namespace Belverel.SQLTools.Postgres
 
             var dbname = Name;
 
-            // The caller's message handler is attached only for this run and removed at the end;
-            // it is detached only if the method returns normally.
+            // The caller's message handler is attached only for this run and removed at the end,
+            // or before an error is rethrown.
             OnMessage += messageCallback;
 
             // A trailing newline lets a final "GO" on the last line match the "\nGO" pattern.
@@ -248,7 +248,10 @@ namespace Belverel.SQLTools.Postgres
                                 totalErrors++;
 
                                 if (throwOnError)
+                                {
+                                    OnMessage -= messageCallback;
                                     throw ex;
+                                }
                             }
                         }
                     }

@@ -111,7 +111,7 @@ namespace Belverel.SQLTools.Postgres
 			StringBuilder stringBuilder = new StringBuilder();
 			if (this._Table != null)
 			{
-				stringBuilder.AppendFormat("ALTER TABLE \"{0}\" DROP INDEX \"{1}\"", this._Table.Name, this.Name);
+				stringBuilder.AppendFormat("DROP INDEX \"{0}\".\"{1}\"", this._Table.Owner, this.Name);
 			}
 			return this.AppendGo(stringBuilder.ToString());
 		}

@@ -119,17 +119,32 @@ namespace Belverel.SQLTools.Postgres
         {
             var indexes = new SqlObjectCollection();
             var schema = GetDataTable(database.Connection, database.Name,
-                "select indexname, indexdef from pg_indexes where schemaname = @owner and tablename = @name",
+                "select i.indexname, i.indexdef, coalesce(c.contype::text, '') from pg_indexes i left join pg_constraint c " +
+                "on c.conindid = (quote_ident(i.schemaname) || '.' || quote_ident(i.indexname))::regclass and c.contype in ('p', 'u') " +
+                "where i.schemaname = @owner and i.tablename = @name",
                 new NpgsqlParameter("owner", table.Owner), new NpgsqlParameter("name", table.Name));
             foreach (DataRow row in schema.Rows)
-                indexes.Add(new PostgresSqlIndex(table, table.Columns, (string)row[0], (string)row[1], null));
+            {
+                // A primary key or unique constraint is scripted as a constraint, any other index
+                // as CREATE INDEX (KEY).
+                var constraint = (string)row[2];
+                indexes.Add(new PostgresSqlIndex(table, table.Columns, (string)row[0], (string)row[1], null)
+                {
+                    PrimaryKey = constraint == "p",
+                    KeyType = constraint.Length == 0 ? SqlIndex.SqlKeyType.KEY : SqlIndex.SqlKeyType.Index,
+                });
+            }
             return indexes;
         }
 
         internal static SqlObjectCollection GetSqlDatabaseTypes(SqlDatabase database)
         {
             var types = new SqlObjectCollection();
-            foreach (DataRow row in GetDataTable(database.Connection, database.Name, "select distinct data_type from information_schema.columns").Rows)
+            // The database's own types by the names information_schema gives its columns, and the
+            // names it gives columns of other kinds (ARRAY, USER-DEFINED).
+            foreach (DataRow row in GetDataTable(database.Connection, database.Name,
+                "select format_type(oid, null) from pg_type where typtype in ('b', 'd', 'e', 'r') and typcategory <> 'A' " +
+                "union select data_type from information_schema.columns").Rows)
             {
                 var name = (string)row[0];
                 types.Add(new PostgresSqlType(database, name, 0, name.StartsWith("character") || name == "bit varying", true));

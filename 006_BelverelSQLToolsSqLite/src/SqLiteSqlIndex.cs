@@ -71,7 +71,7 @@ namespace Belverel.SQLTools.SqLite
                 if (KeyType == SqlKeyType.Index)
                 {
                     script.Append("DROP INDEX ");
-                    script.AppendFormat("{0}.[{1}]\n", _Table.GetQualifiedName(_Table.Name), Name);
+                    script.AppendFormat("{0}\n", _Table.GetQualifiedName(Name));
                 }
                 else
                 {

@@ -1,4 +1,5 @@
 using Belverel.SQLTools.Common;
+using System.Text;
 
 namespace Belverel.SQLTools.SqLite
 {
@@ -56,6 +57,32 @@ namespace Belverel.SQLTools.SqLite
         public override SqlIndex GetPrimaryKeyIndex(string pkName)
         {
             return null;
+        }
+
+        /// <summary>
+        /// CREATE TABLE from the columns: a length for variable types, PRIMARY KEY, AUTOINCREMENT
+        /// for an identity, NULL or NOT NULL and the default.
+        /// </summary>
+        public override string ScriptCreate()
+        {
+            var sql = new StringBuilder();
+            sql.AppendFormat("CREATE TABLE {0} (\r\n", GetQualifiedName(Name));
+            for (int i = 0; i < Columns.Count; i++)
+            {
+                var column = (SqlColumn)Columns[i];
+                var type = (SqlType)Database.Types[column.DataTypeName];
+                sql.AppendFormat("\t{0} {1}", EscapeObject(column.Name), column.DataTypeName);
+                if (type != null && type.Variable && column.Length > 0)
+                    sql.AppendFormat("({0})", column.Length);
+                if (column.PrimaryKey)
+                    sql.Append(column.Identity ? " PRIMARY KEY AUTOINCREMENT" : " PRIMARY KEY");
+                sql.Append(column.Nullable ? " NULL" : " NOT NULL");
+                if (column.Default != null && column.Default.Default != null)
+                    sql.AppendFormat(" DEFAULT {0}", column.Default.Default);
+                sql.Append(i < Columns.Count - 1 ? ",\r\n" : "\r\n");
+            }
+            sql.Append(")\r\n");
+            return AppendGo(sql.ToString());
         }
 
         public override string ScriptDrop()

@@ -94,17 +94,27 @@ namespace Belverel.SQLTools.Common
             if (dataLoading)
                 return;
 
-            switch (e.Action)
+            // DataTable swallows what its row event handlers throw, so a failed write is left on
+            // the row as its RowError, where the caller and a bound grid read it.
+            try
             {
-                case DataRowAction.Add:
-                    DoInsertRow(e.Row);
-                    break;
-                case DataRowAction.Change:
-                    DoUpdateRow(e.Row);
-                    break;
-                case DataRowAction.Delete:
-                    DoDeleteRow(e.Row);
-                    break;
+                switch (e.Action)
+                {
+                    case DataRowAction.Add:
+                        DoInsertRow(e.Row);
+                        break;
+                    case DataRowAction.Change:
+                        DoUpdateRow(e.Row);
+                        break;
+                    case DataRowAction.Delete:
+                        DoDeleteRow(e.Row);
+                        break;
+                }
+                e.Row.RowError = string.Empty;
+            }
+            catch (Exception ex)
+            {
+                e.Row.RowError = ex.Message;
             }
         }
 
