@@ -46,8 +46,10 @@ namespace Belverel.SQLImport
                     break;
                 case "decimal":
                     sc.DataTypeName = "decimal";
-                    // This Length is precision 38, the SQL Server maximum; no scale is set here.
+                    // Precision 38 is the SQL Server maximum, scripted as decimal(38, 0); no scale
+                    // is set here.
                     sc.Length = 38;
+                    sc.Precision = 38;
                     break;
                 case "double":
                     sc.DataTypeName = "float";

@@ -46,12 +46,12 @@ namespace Belverel.SQLTools.Postgres
             }.ConnectionString;
         }
 
-        public override object GetConnection()
+        public override IDbConnection GetConnection()
         {
             return GetConnection("postgres");
         }
 
-        public override object GetConnection(string databaseName)
+        public override IDbConnection GetConnection(string databaseName)
         {
             try
             {

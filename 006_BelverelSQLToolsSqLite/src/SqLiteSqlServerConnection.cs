@@ -69,7 +69,7 @@ namespace Belverel.SQLTools.SqLite
         /// GetConnection
         /// </summary>
         /// <returns></returns>
-        public override object GetConnection()
+        public override IDbConnection GetConnection()
         {
             try
             {
@@ -99,7 +99,7 @@ namespace Belverel.SQLTools.SqLite
         /// </summary>
         /// <param name="databaseName"></param>
         /// <returns></returns>
-        public override object GetConnection(string databaseName)
+        public override IDbConnection GetConnection(string databaseName)
         {
             try
             {

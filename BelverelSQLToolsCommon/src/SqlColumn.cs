@@ -34,6 +34,11 @@ namespace Belverel.SQLTools.Common
         public bool PrimaryKey { get; set; }
         public bool Identity { get; set; }
         public SqlDefault Default { get; set; }
+        public int Precision { get; set; }
+        public int Scale { get; set; }
+        public int Seed { get; set; }
+        public int Increment { get; set; }
+        public bool IsGuidColumn { get; set; }
 
         public SqlColumn(SqlDatabase database) : base(database) { }
 

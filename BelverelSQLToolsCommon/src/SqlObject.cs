@@ -16,6 +16,7 @@ namespace Belverel.SQLTools.Common
         public int Id { get; set; }
         public string Name { get; set; }
         public SqlObjectType Type { get; set; }
+        public bool SystemObject { get; set; }
 
         /// <summary>
         /// True for types written with a length, such as varchar(50).

@@ -9,14 +9,17 @@ using System.Xml;
 
 namespace Belverel.SQLTools.Common
 {
-    public enum SqlServerType { SQLite, PostgreSQL }
+    public enum SqlServerType { SQLite, PostgreSQL, SQLServer }
 
     /// <summary>
     /// A saved connection. Each provider reads and writes its own Connection element of settings.xml.
     /// </summary>
     public abstract class SqlServerConnection
     {
-        public enum SqlServerConnectionType { WindowsAuthentication, SqlServerAuthentication }
+        /// <summary>
+        /// SqlAuthentication is another name for SqlServerAuthentication; callers use both.
+        /// </summary>
+        public enum SqlServerConnectionType { WindowsAuthentication, SqlServerAuthentication, SqlAuthentication = SqlServerAuthentication }
 
         public string Name { get; set; }
         public string ServerName { get; set; }
@@ -29,8 +32,8 @@ namespace Belverel.SQLTools.Common
 
         public abstract string GetConnectionString();
         public abstract string GetConnectionString(string databaseName);
-        public abstract object GetConnection();
-        public abstract object GetConnection(string databaseName);
+        public abstract IDbConnection GetConnection();
+        public abstract IDbConnection GetConnection(string databaseName);
         public abstract bool TestConnection();
         public abstract SqlServer GetServer();
         public abstract IDataAdapter CreateDataAdapter(IDbConnection connection, string cmdText);
