@@ -77,10 +77,11 @@ namespace Belverel.SQLImport
                 if (reader == null)
                     throw new InvalidOperationException("Choose a source file first.");
 
+                SqlServerConnection connection = view.GetConnection();
                 Import import;
                 if (checkCreate.Checked)
                 {
-                    import = new Import(view.GetConnection().GetServer().Databases[view.DatabaseName], "dbo", view.TableName);
+                    import = new Import(connection.GetServer().Databases[view.DatabaseName], "dbo", view.TableName);
                     foreach (DataColumn column in reader.Columns)
                         import.Add(Map.CreateSqlColumn(column), column.ColumnName);
                 }
@@ -91,7 +92,7 @@ namespace Belverel.SQLImport
                         import.Mappings.Add(reader.Columns.Contains(column.Name) ? column.Name : "<Not Set>");
                 }
 
-                int rows = import.ImportData(view.GetConnection(), view.DatabaseName, checkCreate.Checked, checkDelete.Checked,
+                int rows = import.ImportData(connection, view.DatabaseName, checkCreate.Checked, checkDelete.Checked,
                     checkAppend.Checked, checkTransactional.Checked, reader.DataTable, UpdateProgress);
                 MessageBox.Show(this, string.Format("{0} rows imported.", rows), Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
