@@ -86,6 +86,23 @@ namespace Belverel.SQLTools.Tests
         }
 
         [Fact]
+        public void DeCompressFilesTakesAZipThatStoresFolderEntries()
+        {
+            var data = new byte[3000];
+            new Random(2).NextBytes(data);
+            using (var zip = new Belverel.ZipLib.Zip.ZipOutputStream(File.Create(Path.Combine(dir, "folders.zip"))))
+            {
+                zip.PutNextEntry(new Belverel.ZipLib.Zip.ZipEntry("sub/"));
+                zip.PutNextEntry(new Belverel.ZipLib.Zip.ZipEntry("sub/c.bin"));
+                zip.Write(data, 0, data.Length);
+            }
+
+            Assert.Equal(0, Run("<Task name=\"DeCompressFiles\"><NVCollection>" + NV("WorkDir", dir + "/out") +
+                NV("ZipFileName", dir + "/folders.zip") + "</NVCollection></Task>"));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(dir, "out", "sub", "c.bin")));
+        }
+
+        [Fact]
         public void AFailingTaskRunsItsOnFailTasksAndIsCounted()
         {
             // CompressFiles lacks ZipFileName; RunProgram, given no Program, returns -1 and counts too.
@@ -95,7 +112,7 @@ namespace Belverel.SQLTools.Tests
                 "<OnFail><Task name=\"RunProgram\"><NVCollection>" + NV("Program", "touch") + NV("CommandLine", dir + "/failed") + "</NVCollection></Task>" +
                 "<Task name=\"RunProgram\" /></OnFail></Task>");
 
-            Assert.Equal(1, failed);
+            Assert.Equal(2, failed);
             Assert.True(File.Exists(Path.Combine(dir, "failed")));
             Assert.True(File.Exists(Path.Combine(dir, "src", "a.bak")));
         }

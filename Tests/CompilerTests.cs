@@ -41,6 +41,19 @@ namespace Belverel.SQLTools.Tests
         }
 
         [Fact]
+        public void CompilesAVisualBasicTemplate()
+        {
+            var output = Write(
+                "<%@ Language=\"VB.NET\" %>\n" +
+                "<%@ Reference Assembly=\"Belverel.SQLTools.Common\" %>\n" +
+                "<%@ Import Namespace=\"Belverel.SQLTools.Common\" %>\n" +
+                "<%@ Inherits=\"Belverel.SQLTools.Common.TemplateEngine.StreamWriterTemplateBase\" %>\n" +
+                "<% For i As Integer = 1 To 2 %>line <%= i %>\n<% Next %>");
+
+            Assert.Equal("line 1\nline 2\n", output.Replace("\r", "").TrimEnd('\n') + "\n");
+        }
+
+        [Fact]
         public void AMissingOrBrokenTemplateGivesNull()
         {
             Assert.Null(TemplateCompiler.CompileTemplate(file + ".missing"));

@@ -207,6 +207,20 @@ namespace Belverel.SQLTools.Tests
         }
 
         [Fact]
+        public void AnEditedDataSetOfASelectWithWhereAndOrderBySavesItsChange()
+        {
+            Postgres("drop table if exists order_test\nGO\ncreate table order_test (id int primary key, name text)\nGO\ninsert into order_test values (1, 'a'), (2, 'b')");
+            var dataset = new PostgresClientDataSet(postgres.GetServer().Databases["belverel_test"]);
+            using (var conn = (IDbConnection)postgres.GetConnection("belverel_test"))
+                dataset.Execute(conn, "select * from public.order_test where id > 0 order by id");
+
+            dataset.Table.Rows[1]["name"] = "z";
+
+            Assert.False(dataset.Table.Rows[1].HasErrors);
+            Assert.Equal("z", Scalar("select name from order_test where id = 2"));
+        }
+
+        [Fact]
         public void SqLiteNewTableScriptsItsColumnsAndIndexesDrop()
         {
             var database = SqLite("create table other (id int)");

@@ -361,7 +361,7 @@ namespace Belverel.SQLTools.Postgres
 				}
 
 				// Object FROM
-				Regex re2 = new Regex(@"FROM[\s]+([ \w]+)[.]([ \w]+)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+				Regex re2 = new Regex(@"FROM[\s]+(\w+)[.](\w+)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 				m = re2.Match(sql);
 				if(m.Success)
 				{

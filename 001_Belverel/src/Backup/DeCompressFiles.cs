@@ -87,6 +87,12 @@ namespace Belverel.Backup
 					Directory.CreateDirectory(Path.Combine(destDir, pathToZip));
 				}
 
+				// A folder entry has no file name: its folder is all it needs.
+				if (fileNameToZip.Length == 0)
+				{
+					continue;
+				}
+
 				// File.Create overwrites any existing file of the same name.
 				using (FileStream streamWriter = File.Create(Path.Combine(Path.Combine(destDir, pathToZip), fileNameToZip)))
 				{

@@ -508,7 +508,7 @@ namespace Belverel.Backup
                                     tci.SetEnd(result);
                                     if (writer != null) writer.WriteStatusResult(false);
                                     if (writer != null) writer.WriteStatusLine(e.Message);
-                                    RunTask(writer, OnFail);
+                                    run += RunTask(writer, OnFail);
                                     run++;
                                 }
                             }
