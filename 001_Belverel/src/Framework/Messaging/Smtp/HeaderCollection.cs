@@ -353,7 +353,7 @@ namespace Belverel.Framework.Messaging.Smtp
 
 					lock (headerCollection.SyncRoot)
 					{
-						rv = headerCollection.size;
+						rv = headerCollection.Count;
 					}
 
 					return rv;
@@ -412,9 +412,8 @@ namespace Belverel.Framework.Messaging.Smtp
 		}
 
 		/// <summary>
-		/// Calls that add, remove, clear or replace by index throw NotSupportedException. Reverse
-		/// and Sort still reorder the wrapped collection. Changes made through the original
-		/// reference stay visible here.
+		/// Calls that add, remove, clear, replace by index, reverse or sort throw
+		/// NotSupportedException. Changes made through the original reference stay visible here.
 		/// </summary>
 		[Serializable]
 		private sealed class ReadOnlyHeaderCollection : HeaderCollection 
@@ -512,27 +511,27 @@ namespace Belverel.Framework.Messaging.Smtp
 
 			public override void Reverse()
 			{
-				headerCollection.Reverse();
+				throw new NotSupportedException();
 			}
 
 			public override void Reverse(int index, int count)
 			{
-				headerCollection.Reverse(index, count);
+				throw new NotSupportedException();
 			}
 
 			public override void Sort()
 			{
-                headerCollection.Sort();
+				throw new NotSupportedException();
 			}
 
 			public override void Sort(IComparer comparer)
 			{
-				headerCollection.Sort(comparer);
+				throw new NotSupportedException();
 			}
 
 			public override void Sort(IComparer comparer, int index, int count)
 			{
-                headerCollection.Sort(comparer, index, count);
+				throw new NotSupportedException();
 			}
 
 			public override void Clear()
@@ -588,7 +587,7 @@ namespace Belverel.Framework.Messaging.Smtp
 			{
 				get
 				{
-					return headerCollection.size;
+					return headerCollection.Count;
 				}
 			}
 
@@ -811,7 +810,7 @@ namespace Belverel.Framework.Messaging.Smtp
 			{
 				get
 				{
-					return headerCollection.size;
+					return headerCollection.Count;
 				}
 			}
 
@@ -1210,7 +1209,7 @@ namespace Belverel.Framework.Messaging.Smtp
 		///<seealso cref="object.Equals(object, object)"/>
 		public virtual bool Contains(Header item)
 		{
-			bool rv = ((IList)items).Contains(item);
+			bool rv = (IndexOf(item) != -1);
 
 			return rv;
 		}
@@ -1265,7 +1264,7 @@ namespace Belverel.Framework.Messaging.Smtp
 		public virtual int IndexOf(Header item,
 			int startIndex)
 		{
-            return IndexOf(item, startIndex, size);
+            return IndexOf(item, startIndex, size - startIndex);
 		}
 		
 		///<summary>
@@ -1321,7 +1320,7 @@ namespace Belverel.Framework.Messaging.Smtp
 		///<seealso cref="object.Equals(object, object)"/>
 		public virtual int LastIndexOf(Header item)
 		{
-			return LastIndexOf(item, 0, size);
+			return (size == 0) ? -1 : LastIndexOf(item, size - 1, size);
 		}
 		
 		///<summary>
@@ -1350,7 +1349,7 @@ namespace Belverel.Framework.Messaging.Smtp
 		public virtual int LastIndexOf(Header item,
 			int startIndex)
 		{
-            return LastIndexOf(item, startIndex, size);
+            return LastIndexOf(item, startIndex, startIndex + 1);
 		}
 		
 		///<summary>
@@ -1469,7 +1468,7 @@ namespace Belverel.Framework.Messaging.Smtp
 			int count)
 		{
             if ((index < 0) ||
-                (index >= size) ||
+                (index > size) ||
 			    (count < 0))
 			{
 				throw new ArgumentOutOfRangeException();

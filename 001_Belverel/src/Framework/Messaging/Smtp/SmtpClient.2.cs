@@ -216,7 +216,7 @@ namespace Belverel.Framework.Messaging.Smtp
 
 		public virtual bool			Contains(SmtpServer item)
 		{
-			return ((IList)items).Contains(item);
+			return (IndexOf(item) != -1);
 		}
 		/// <summary>
 		/// Searches only the used slots and returns -1 when the item is absent.
@@ -227,7 +227,7 @@ namespace Belverel.Framework.Messaging.Smtp
 		}
 		public virtual int			IndexOf(SmtpServer item, int startIndex)
 		{
-			return IndexOf(item, startIndex, size);
+			return IndexOf(item, startIndex, size - startIndex);
 		}
 		/// <summary>
 		/// Array.IndexOf compares with Equals, scanning count slots of the backing array from
@@ -239,11 +239,11 @@ namespace Belverel.Framework.Messaging.Smtp
 		}
 		public virtual int			LastIndexOf(SmtpServer item)
 		{
-			return LastIndexOf(item, 0, size);
+			return (size == 0) ? -1 : LastIndexOf(item, size - 1, size);
 		}
 		public virtual int			LastIndexOf(SmtpServer item, int startIndex)
 		{
-			return LastIndexOf(item, startIndex, size);
+			return LastIndexOf(item, startIndex, startIndex + 1);
 		}
 		public virtual int			LastIndexOf(SmtpServer item, int startIndex, int count)
 		{
@@ -276,11 +276,11 @@ namespace Belverel.Framework.Messaging.Smtp
 		/// <summary>
 		/// The range must start at an existing entry and fit inside Count. With Count 5, index 3
 		/// and count 3 throws ArgumentException because only 2 entries follow. Because index must
-		/// be below Count, sorting an empty collection throws ArgumentOutOfRangeException.
+		/// not pass Count, sorting an empty collection sorts nothing.
 		/// </summary>
 		public virtual void			Sort(IComparer comparer, int index, int count)
 		{
-			if (index < 0 || index >= size || count < 0)
+			if (index < 0 || index > size || count < 0)
 			{
 				throw new ArgumentOutOfRangeException();
 			}
@@ -757,7 +757,8 @@ namespace Belverel.Framework.Messaging.Smtp
 			}
 
 			/// <summary>
-			/// Reads the inner collection's private fields directly, which a nested class may do.
+			/// Count asks the inner collection, which may itself be a wrapper; Capacity reads its
+			/// private field directly, which a nested class may do.
 			/// </summary>
 			public override int			Count
 			{
@@ -766,7 +767,7 @@ namespace Belverel.Framework.Messaging.Smtp
 					int count;
 					lock (smtpServerCollection.SyncRoot)
 					{
-						count = smtpServerCollection.size;
+						count = smtpServerCollection.Count;
 					}
 					return count;
 				}
@@ -819,7 +820,7 @@ namespace Belverel.Framework.Messaging.Smtp
 
 		/// <summary>
 		/// Passes reads through to the inner collection and throws NotSupportedException from each
-		/// member that adds, removes, inserts, clears or sets an entry. It holds no copy, so it
+		/// member that adds, removes, inserts, clears, sets or reorders an entry. It holds no copy, so it
 		/// always shows the inner collection's current contents.
 		/// </summary>
 		[Serializable]
@@ -917,24 +918,24 @@ namespace Belverel.Framework.Messaging.Smtp
 
 			public override void		Reverse()
 			{
-				smtpServerCollection.Reverse();
+				throw new NotSupportedException();
 			}
 			public override void		Reverse(int index, int count)
 			{
-				smtpServerCollection.Reverse(index, count);
+				throw new NotSupportedException();
 			}
 
 			public override void		Sort()
 			{
-				smtpServerCollection.Sort();
+				throw new NotSupportedException();
 			}
 			public override void		Sort(IComparer comparer)
 			{
-				smtpServerCollection.Sort(comparer);
+				throw new NotSupportedException();
 			}
 			public override void		Sort(IComparer comparer, int index, int count)
 			{
-				smtpServerCollection.Sort(comparer, index, count);
+				throw new NotSupportedException();
 			}
 
 			public override void		Clear()
@@ -985,7 +986,7 @@ namespace Belverel.Framework.Messaging.Smtp
 			{
 				get
 				{
-					return smtpServerCollection.size;
+					return smtpServerCollection.Count;
 				}
 			}
 			public override int			Capacity
@@ -1196,7 +1197,7 @@ namespace Belverel.Framework.Messaging.Smtp
 			{
 				get
 				{
-					return smtpServerCollection.size;
+					return smtpServerCollection.Count;
 				}
 			}
 			public override int			Capacity
