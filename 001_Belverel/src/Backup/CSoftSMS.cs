@@ -20,7 +20,7 @@ namespace Belverel.Backup
         public override int Execute(Task task)
         {
             // An SmsUrl setting overrides the built-in service address.
-            NV smsUrl = task.FindOptionalParameter("SmsUrl", "http://www.csoft.co.uk/sendsms4");
+            NV smsUrl = task.FindOptionalParameter("SmsUrl", "https://www.csoft.co.uk/sendsms4");
             NV smsUsername = task.FindRequiredParameter("SmsUsername");
             NV smsPin = task.FindRequiredParameter("SmsPin");
             NV smsMessage = task.FindRequiredParameter("SmsMessage");

@@ -38,8 +38,8 @@ namespace Belverel.Backup
             {
                 foreach (string filePath in Directory.GetFiles(srcPath, fileMask))
                 {
-                    // Each file gets at most four attempts, and each failure is followed by a
-                    // half-second pause.
+                    // Each file gets at most five attempts, each failure but the last followed by
+                    // a half-second pause; the last failure is rethrown and fails the task.
                     int retryCounter = 4;
                     do
                     {
@@ -59,7 +59,7 @@ namespace Belverel.Backup
                             continue;
                         }
                         break;
-                    } while (retryCounter > 0); 
+                    } while (retryCounter >= 0); 
                 }
 
                 if (resurse)

@@ -106,7 +106,7 @@ namespace Belverel.Backup
 
 							// Each file in the backup gets a MOVE clause. The target is the
 							// directory where the database keeps a file of the same name.
-							using (SqlCommand command = new SqlCommand(String.Format("RESTORE FILELISTONLY FROM {0}", dumpDeviceName), theDatabase))
+							using (SqlCommand command = new SqlCommand(String.Format("RESTORE FILELISTONLY FROM {0} WITH FILE={1}", dumpDeviceName, setNo), theDatabase))
 							{
 								command.CommandType = CommandType.Text;
 								using (SqlDataReader reader = command.ExecuteReader())
@@ -178,16 +178,16 @@ namespace Belverel.Backup
 
 			string result = string.Empty;
 
-			// Connects to the target database itself, because sysfiles lists only the current
-			// database's files.
-			using (SqlConnection theCatalog = (SqlConnection)GetConnection(databaseName))
+			// Reads master's sysaltfiles, because a database left restoring takes no connection.
+			using (SqlConnection theCatalog = new SqlConnection(theDatabase.ConnectionString))
 			{
 				if (theCatalog.State != ConnectionState.Open)
 					theCatalog.Open();
 
-				using (SqlCommand command = new SqlCommand("SELECT [filename] FROM [sysfiles]", theCatalog))
+				using (SqlCommand command = new SqlCommand("SELECT [filename] FROM [master].[dbo].[sysaltfiles] WHERE [dbid] = DB_ID(@name)", theCatalog))
 				{
 					command.CommandType = CommandType.Text;
+					command.Parameters.AddWithValue("@name", databaseName);
 					using (SqlDataReader reader = command.ExecuteReader())
 					{
 						if (reader.HasRows)

@@ -3,7 +3,7 @@
  * with a recovery option taken from the task. It reuses a logical dump device that sysdevices maps
  * to the file path, else adds a temporary one and drops it in finally. It then reads the last set
  * number and builds one RESTORE LOG statement with MOVE clauses. Folders come from the target's
- * sysfiles, else from sysdatabases.
+ * files in master's sysaltfiles, else from sysdatabases.
  */
 using System;
 using System.Data;
@@ -109,10 +109,8 @@ namespace Belverel.Backup
 							// name, then WITH RECOVERY, followed by the MOVE clauses and FILE=n.
 							string commandString = String.Format("RESTORE LOG [{0}] FROM {1} WITH {2}, ",databaseName.Replace("]", "]]"), dumpDevice, ExpandControlCommands(task, pReplace.GetString())) ;
 
-							// This FILELISTONLY has no FILE option, unlike the one in the database
-							// restore, so the server lists files of its default set rather than of
-							// setNo.
-							using (SqlCommand cmdHeader = new System.Data.SqlClient.SqlCommand(String.Format("RESTORE FILELISTONLY FROM {0}", dumpDevice), database))
+							// FILELISTONLY lists the files of the same set, setNo, that FILE=n restores.
+							using (SqlCommand cmdHeader = new System.Data.SqlClient.SqlCommand(String.Format("RESTORE FILELISTONLY FROM {0} WITH FILE={1}", dumpDevice, setNo), database))
 							{
 								cmdHeader.CommandType = CommandType.Text;
 								using(SqlDataReader drHeader = cmdHeader.ExecuteReader())
@@ -180,21 +178,22 @@ namespace Belverel.Backup
 
 		/// <summary>
 		/// Returns the folder of the target's file whose name matches fileName case-insensitively,
-		/// read from sysfiles over a connection to databaseName. With no match it falls back to
-		/// sysdatabases. Connection and query errors here are not caught and end the task.
+		/// read from master's sysaltfiles, which also lists a database left restoring. With no
+		/// match it falls back to sysdatabases. Connection and query errors here are not caught and end the task.
 		/// </summary>
 		private string GetDatabaseDataPath(SqlConnection theDatabase, string databaseName, string fileName)
 		{
 			string retVal = string.Empty;
 
-			using(SqlConnection database2 = (SqlConnection)GetConnection(databaseName))
+			using(SqlConnection database2 = new SqlConnection(theDatabase.ConnectionString))
 			{
 				if (database2.State != ConnectionState.Open)
 					database2.Open();
 				
-				using (SqlCommand cmdFilePath = new System.Data.SqlClient.SqlCommand("SELECT [filename] FROM [sysfiles]", database2))
+				using (SqlCommand cmdFilePath = new System.Data.SqlClient.SqlCommand("SELECT [filename] FROM [master].[dbo].[sysaltfiles] WHERE [dbid] = DB_ID(@name)", database2))
 				{
 					cmdFilePath.CommandType = CommandType.Text;
+					cmdFilePath.Parameters.AddWithValue("@name", databaseName);
 					
 					using(SqlDataReader drFilePath = cmdFilePath.ExecuteReader())
 					{

@@ -514,10 +514,12 @@ namespace Belverel.Backup
                             }
                             catch (Exception ex)
                             {                                
-                                // Only creation or cast failures reach this point. They print the
-                                // message without a Fail marker, run no OnFail tasks and are not
-                                // counted in run.
+                                // Only creation or cast failures reach this point. They fail the
+                                // task like a throwing Execute: OnFail runs and the task counts.
+                                if (writer != null) writer.WriteStatusResult(false);
                                 if (writer != null) writer.WriteStatusLine(ex.Message);
+                                run += RunTask(writer, OnFail);
+                                run++;
                             }
                         }
                     }

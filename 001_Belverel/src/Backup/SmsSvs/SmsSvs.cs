@@ -28,7 +28,7 @@ namespace Belverel.Backup.SmsSvs
 		public Service() {
 			// The endpoint is fixed here; callers can set Url afterwards to reach another
 			// endpoint.
-			this.Url = "http://www.csoft.co.uk/sendsms4";
+			this.Url = "https://www.csoft.co.uk/sendsms4";
 		}
     
 		/// <summary>

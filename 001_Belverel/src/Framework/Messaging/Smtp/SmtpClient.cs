@@ -1198,7 +1198,7 @@ namespace Belverel.Framework.Messaging.Smtp {
     public IAsyncResult BeginSend(IEmailMessage emailMessage) {
       IOBase.CheckForNull(emailMessage);
       this.emailMessage = emailMessage;
-      return BeginSend(null,null);
+      return BeginSend(null,null,emailMessage);
     }
 
     /// <summary>
@@ -1216,7 +1216,8 @@ namespace Belverel.Framework.Messaging.Smtp {
     public IAsyncResult BeginSend(AsyncCallback callback,object state,IEmailMessage emailMessage) {
       IOBase.CheckForNull(emailMessage);
       this.emailMessage = emailMessage;
-      return BeginSend(callback,state);
+      // The worker sends the message it was handed, not the field a later call may overwrite.
+      return new BeginSend(delegate { Send(emailMessage); }).BeginInvoke(callback,state);
     }
 
     /// <summary>
@@ -1224,7 +1225,7 @@ namespace Belverel.Framework.Messaging.Smtp {
     /// </summary>
     public void EndSend(IAsyncResult ar) {
       try {
-        beginSend.EndInvoke(ar);
+        ((BeginSend)((System.Runtime.Remoting.Messaging.AsyncResult)ar).AsyncDelegate).EndInvoke(ar);
       }
       catch (Exception e) {
         throw e;

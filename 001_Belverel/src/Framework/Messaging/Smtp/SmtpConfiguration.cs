@@ -158,15 +158,16 @@ namespace Belverel.Framework.Messaging.Smtp
 		{
 			// if this is s system configuration section then set the file name 
             var doc = section.OwnerDocument as System.Configuration.ConfigXmlDocument;
+			// run the framework xmlwalker over the xml fragment 
+			SmtpConfiguration configuration = new SmtpConfiguration(new Belverel.Framework.Xml.XmlString(section.OuterXml));
 			// The file name is only available when the node comes from the configuration system's
 			// own document type; for any other owner document FileName stays empty.
 			if (doc != null)
 			{
-				FileName = doc.Filename;
+				configuration.FileName = doc.Filename;
 			}
 
-			// run the framework xmlwalker over the xml fragment 
-			return new SmtpConfiguration(new Belverel.Framework.Xml.XmlString(section.OuterXml));
+			return configuration;
 		}
 		#endregion
 

@@ -114,17 +114,12 @@ namespace Belverel.Framework.Messaging.Smtp
                 throw new SmtpClientException(this.smtpResponse);
             if(connectionArgs.InitialMultilineResponse)
             {
-                try
+                // "220-" lines go on until the "220 " line; any other code fails the connect.
+                while(this.smtpResponse.Length > 3 && this.smtpResponse[3] == '-')
                 {
-                    while(true)
-                    {
-                        this.smtpResponse = smtpConnection.Receive();
-                        if(ParseSmtpResponse(this.smtpResponse) != ((ISmtpClientProtocol)this).ServiceReady)
-                            throw new SmtpClientException(this.smtpResponse);
-                    }
-                }
-                catch(SmtpClientException)
-                {                    
+                    this.smtpResponse = smtpConnection.Receive();
+                    if(ParseSmtpResponse(this.smtpResponse) != ((ISmtpClientProtocol)this).ServiceReady)
+                        throw new SmtpClientException(this.smtpResponse);
                 }
             }
         }
