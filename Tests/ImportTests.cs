@@ -48,6 +48,11 @@ namespace Belverel.SQLTools.Tests
                 Assert.Equal("people.csv", source.Name);
                 Assert.Equal(new[] { "[people.csv]", "Format=Delimited(;)", "MaxScanRows=100", "CharacterSet=ANSI" },
                     File.ReadAllLines(Path.Combine(dir, "Schema.ini")));
+
+                // An empty file has no header line and falls back to a comma.
+                File.WriteAllText(Path.Combine(dir, "empty.csv"), "");
+                new CsvDataSource(Path.Combine(dir, "empty.csv"));
+                Assert.Contains("Format=Delimited(,)", File.ReadAllLines(Path.Combine(dir, "Schema.ini")));
             }
             finally
             {

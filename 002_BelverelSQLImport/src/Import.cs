@@ -327,7 +327,7 @@ namespace Belverel.SQLImport
 		{
 			System.Text.StringBuilder result = new System.Text.StringBuilder();
 			// The constraint is named PK_<table name>. Key columns appear in column order,
-			// unbracketed.
+			// bracketed.
 			result.AppendFormat("ALTER TABLE {0} ADD CONSTRAINT [PK_{1}] PRIMARY KEY CLUSTERED (", table.GetQualifiedName(table.Name), table.Name);
 
 			bool setComma = false;
@@ -338,7 +338,7 @@ namespace Belverel.SQLImport
 					if (setComma)
 						result.Append(", ");
 
-					result.Append(col.Name);
+					result.AppendFormat("[{0}]", col.Name);
 					setComma = true;
 				}
 			}
@@ -542,6 +542,7 @@ namespace Belverel.SQLImport
 
 					//Decimal Types
 					case "money":
+					case "smallmoney":
 					case "numeric":
 					case "decimal":
 						return Convert.ToDecimal(value);
@@ -549,7 +550,6 @@ namespace Belverel.SQLImport
 					//Float Types
 					case "real":
 						return Convert.ToSingle(value);
-					case "smallmoney":
 					case "float":
 						return Convert.ToDouble(value);
 
@@ -597,13 +597,13 @@ namespace Belverel.SQLImport
 					return DbType.Boolean;
 				//Decimal Types
 				case "money":
+				case "smallmoney":
 				case "numeric":
 				case "decimal":
 					return DbType.Decimal;
 				//Float Types
 				case "real":
 					return DbType.Single;
-				case "smallmoney":
 				case "float":
 					return DbType.Double;
 				//Guid

@@ -116,6 +116,7 @@ namespace Belverel.SQLImport.Connection
 			listServers.Size = new System.Drawing.Size(258, 21); 
 			listServers.TabIndex = 1; 
 			listServers.SelectedIndexChanged += new System.EventHandler(this.listServers_SelectedIndexChanged); 
+			listServers.TextChanged += new System.EventHandler(this.listServers_SelectedIndexChanged); 
 			listServers.DropDown += new System.EventHandler(this.listServers_DropDown); 
 			// 
 			// buttonRefresh 
@@ -285,14 +286,15 @@ namespace Belverel.SQLImport.Connection
 
 		#region TheConnection Type Specific
 
+		// A toggle only switches the login fields; what the user typed in them stays.
 		private void radioWindows_CheckedChanged(object sender, System.EventArgs e)
 		{	
-			UpdateDisplay();
+			labelUserName.Enabled = labelPassword.Enabled = textUserName.Enabled = textPassword.Enabled = radioSQL.Checked;
 		}
 
 		private void radioSQL_CheckedChanged(object sender, System.EventArgs e)
 		{
-			UpdateDisplay();
+			labelUserName.Enabled = labelPassword.Enabled = textUserName.Enabled = textPassword.Enabled = radioSQL.Checked;
 		}
 
         public override void UpdateDisplay()
@@ -317,7 +319,7 @@ namespace Belverel.SQLImport.Connection
                 listServers.Text = TheConnection.ServerName;
 
                 // This only ever switches to SQL authentication. Checking it raises
-                // CheckedChanged, which runs UpdateDisplay again.
+                // CheckedChanged, which enables the login fields.
                 if (TheConnection.ConnectionType == SqlServerConnection.SqlServerConnectionType.SqlAuthentication)
                     radioSQL.Checked = true;
 
@@ -359,6 +361,7 @@ namespace Belverel.SQLImport.Connection
 					RegistryKey key = Registry.LocalMachine;
 					RegistryKey newkey = key.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server");
 					object retVal = newkey.GetValue("InstalledInstances");
+					newkey.Close();
 
 					if (retVal != null && retVal is string[])
 					{

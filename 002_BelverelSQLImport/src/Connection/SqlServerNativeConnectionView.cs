@@ -111,6 +111,7 @@ namespace Belverel.SQLImport.Connection
 			this.listServers.Size = new System.Drawing.Size(258, 21);
 			this.listServers.TabIndex = 1;
 			this.listServers.SelectedIndexChanged += new System.EventHandler(this.listServers_SelectedIndexChanged);
+			this.listServers.TextChanged += new System.EventHandler(this.listServers_SelectedIndexChanged);
             this.listServers.DropDown += new System.EventHandler(this.listServers_DropDown);
 			// 
 			// buttonRefresh
@@ -252,14 +253,15 @@ namespace Belverel.SQLImport.Connection
 		}
 		#endregion
 
+		// A toggle only switches the login fields; what the user typed in them stays.
 		private void radioWindows_CheckedChanged(object sender, System.EventArgs e)
 		{
-			UpdateDisplay();
+			labelUserName.Enabled = labelPassword.Enabled = textUserName.Enabled = textPassword.Enabled = radioSQL.Checked;
 		}
 
 		private void radioSQL_CheckedChanged(object sender, System.EventArgs e)
 		{
-			UpdateDisplay();
+			labelUserName.Enabled = labelPassword.Enabled = textUserName.Enabled = textPassword.Enabled = radioSQL.Checked;
 		}
 
 		public override void UpdateDisplay()
@@ -283,9 +285,7 @@ namespace Belverel.SQLImport.Connection
 			{
                 listServers.Text = this.TheConnection.ServerName;
             
-				// Checking radioSQL raises CheckedChanged, which re-enters this method. On the
-				// second pass the button is already checked, so no further event is raised and the
-				// recursion stops.
+				// Checking radioSQL raises CheckedChanged, which enables the login fields.
 				if (this.TheConnection.ConnectionType == SqlServerConnection.SqlServerConnectionType.SqlServerAuthentication)
 				{
 					this.radioSQL.Checked = true;
@@ -329,6 +329,7 @@ namespace Belverel.SQLImport.Connection
                     RegistryKey LocalMachine = Registry.LocalMachine;
                     RegistryKey instDir = LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Microsoft SQL Server");
                     object installedInstances = instDir.GetValue("InstalledInstances");
+                    instDir.Close();
                     if (installedInstances != null)
                         if (installedInstances is string[])
                             foreach (string instance in ((string[]) installedInstances))
@@ -511,7 +512,7 @@ namespace Belverel.SQLImport.Connection
 		private void listServers_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
             // Lists for the old server are cleared so the next drop-down queries the newly
-            // selected one.
+            // selected or typed one.
             listDatabases.Items.Clear();
             listTables.Items.Clear();
         }

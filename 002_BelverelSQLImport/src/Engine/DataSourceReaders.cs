@@ -327,7 +327,7 @@ namespace Belverel.SQLImport.Engine
                 {
                     // Only the first line is read; the share mode lets the file be read while
                     // another process has it open for writing.
-                    headerLine = sr.ReadLine();
+                    headerLine = sr.ReadLine() ?? String.Empty;
                 }
             }
 
