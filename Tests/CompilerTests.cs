@@ -28,16 +28,16 @@ namespace Belverel.SQLTools.Tests
         }
 
         [Fact]
-        public void CompilesATemplateWithCodeValuesScriptsAndEscapedText()
+        public void CompilesATemplateWithCodeValuesScriptsEscapedTextAndAWarning()
         {
             var output = Write(
                 "<%@ Reference Assembly=\"Belverel.SQLTools.Common\" %>\n" +
                 "<%@ Import Namespace=\"Belverel.SQLTools.Common\" %>\n" +
                 "<%@ Inherits=\"Belverel.SQLTools.Common.TemplateEngine.StreamWriterTemplateBase\" %>\n" +
-                "<script>string Table = \"orders\";</script>" +
-                "<% for (int i = 1; i <= 2; i++) { %>select \"<%= Table %>\"\t<%= i %>;\n<% } %>");
+                "<script>string Table = \"orders\";</script>--\n<script>int Warns() { int unused = 0; return 1; }</script>" +
+                "<% for (int i = 1; i <= 2; i++) { %>select \"<%= Table %>\"\t<%= i %>; -- C:\\dir\n<% } %>");
 
-            Assert.Equal("select \"orders\"\t1;\nselect \"orders\"\t2;\n", output.Replace("\r", "").TrimEnd('\n') + "\n");
+            Assert.Equal("--\nselect \"orders\"\t1; -- C:\\dir\nselect \"orders\"\t2; -- C:\\dir\n", output.Replace("\r", "").TrimEnd('\n') + "\n");
         }
 
         [Fact]

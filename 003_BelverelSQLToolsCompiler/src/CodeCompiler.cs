@@ -156,9 +156,8 @@ namespace Belverel.SQLTools.Compiler
                     results.AppendFormat("{0} \r\n", error.ErrorText);
                 }
 
-                // Warnings also arrive in Errors, so any warning makes this return null even
-                // though an assembly may have been built.
-                if (cr.Errors.Count == 0)
+                // Warnings also arrive in Errors; only a real error makes this return null.
+                if (!cr.Errors.HasErrors)
                 {
                     results.Append("Build Completed Sucessfully.\r\n");
                     return cr.CompiledAssembly;
@@ -332,6 +331,12 @@ namespace Belverel.SQLTools.Compiler
             writer.WriteLine("\t\t\t{0}.Write({1});", WRITER, variableText);
         }
 
+        // C# reads a backslash in a quoted literal as an escape, so it is doubled first.
+        protected override string EscapeLine(string line)
+        {
+            return base.EscapeLine(line.Replace(@"\", @"\\"));
+        }
+
         protected override void WriteLiteral(StreamWriter writer, string literalText)
         {
             // literalText is already a quoted C# expression built by EscapeLine.
@@ -459,7 +464,7 @@ namespace Belverel.SQLTools.Compiler
         /// can hold fields and helper methods; the character set excludes some symbols, so such a
         /// block stays in the template text.
         /// </summary>
-        private static readonly Regex scriptRegEx = new Regex(@"<script>([-\]\\!""£$%^&*()_+=|{}[#';:@~.,<>/?+\w\s]+)</script>", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+        private static readonly Regex scriptRegEx = new Regex(@"<script>([-\]\\!""£$%^&*()_+=|{}[#';:@~.,<>/?+\w\s]+?)</script>", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 
         protected abstract void WriteNamespaceEnd(StreamWriter writer);
         protected abstract void WriteClassEnd(StreamWriter writer);
