@@ -176,12 +176,13 @@ namespace Belverel.SQLTools.Tests
         }
 
         [Fact]
-        public void PostgresFailedRunLeavesNoMessageHandlerBehind()
+        public void PostgresFailedRunRollsBackAndLeavesNoMessageHandlerBehind()
         {
-            var database = Postgres("select 1");
+            var database = Postgres("drop table if exists tx_test");
             int first = 0, second = 0;
-            Assert.ThrowsAny<Exception>(() => database.ExecuteSqlInTransaction(30, "select * from no_such_table", true, null, (text, severity) => first++));
+            Assert.ThrowsAny<Exception>(() => database.ExecuteSqlInTransaction(30, "create table tx_test (id int)\nGO\nselect * from no_such_table", true, null, (text, severity) => first++));
             var before = first;
+            Assert.Equal(0L, Scalar("select count(*) from pg_tables where tablename = 'tx_test'"));
 
             database.ExecuteSql(30, "select 1", null, (text, severity) => second++);
 
@@ -218,6 +219,25 @@ namespace Belverel.SQLTools.Tests
 
             Assert.False(dataset.Table.Rows[1].HasErrors);
             Assert.Equal("z", Scalar("select name from order_test where id = 2"));
+        }
+
+        [Fact]
+        public void AnEditedDataSetWithoutAKeyWritesOnlyItsOwnRowAndFailsOnARowGoneFromTheServer()
+        {
+            Postgres("drop table if exists null_test\nGO\ncreate table null_test (id int, name text)\nGO\ninsert into null_test values (1, 'a'), (3, 'c'), (4, 'd'), (null, null)");
+            var dataset = new PostgresClientDataSet(postgres.GetServer().Databases["belverel_test"]);
+            using (var conn = (IDbConnection)postgres.GetConnection("belverel_test"))
+                dataset.Execute(conn, "select * from null_test order by id");
+            var rows = new[] { dataset.Table.Rows[0], dataset.Table.Rows[1], dataset.Table.Rows[2] };
+            Scalar("delete from null_test where id = 4");
+
+            rows[0]["name"] = "z";
+            rows[1].Delete();
+            rows[2]["name"] = "y";
+
+            Assert.Equal(1L, Scalar("select count(*) from null_test where name = 'z'"));
+            Assert.Equal(1L, Scalar("select count(*) from null_test where id is null"));
+            Assert.Equal("No rows updated!", rows[2].RowError);
         }
 
         [Fact]

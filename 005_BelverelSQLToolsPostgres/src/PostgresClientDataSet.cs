@@ -149,9 +149,9 @@ namespace Belverel.SQLTools.Postgres
 			for(int i = 0; i < CompareColumns.Count; i++) 
 			{
 				DataColumn dc = (DataColumn)CompareColumns[i];
-				// Nullable columns also match a NULL, since "= NULL" is never true in SQL.
+				// A NULL loaded in a nullable column matches only NULL, since "= NULL" is never true.
 				if(dc.AllowDBNull) 
-					sqlb.AppendFormat( "({0} = {1} OR {0} IS NULL)", EscapeObject( dc.ColumnName ), string.Format( ":p{0}", i + 1 ) );
+					sqlb.AppendFormat( "({0} = {1} OR ({0} IS NULL AND {1} IS NULL))", EscapeObject( dc.ColumnName ), string.Format( ":p{0}", i + 1 ) );
 				else
 					sqlb.AppendFormat( "({0} = {1})", EscapeObject( dc.ColumnName ), string.Format( ":p{0}", i + 1 ) );
 
@@ -206,7 +206,7 @@ namespace Belverel.SQLTools.Postgres
 			{
 				DataColumn dc = (DataColumn)CompareColumns[i];
 				if(dc.AllowDBNull) 
-					sqlb.AppendFormat( "({0} = {1} OR {0} IS NULL)", EscapeObject( dc.ColumnName ), string.Format( ":p{0}", (i + columns_edit.Count) + 1 ) );
+					sqlb.AppendFormat( "({0} = {1} OR ({0} IS NULL AND {1} IS NULL))", EscapeObject( dc.ColumnName ), string.Format( ":p{0}", (i + columns_edit.Count) + 1 ) );
 				else
 					sqlb.AppendFormat( "({0} = {1})", EscapeObject( dc.ColumnName ), string.Format( ":p{0}", (i + columns_edit.Count) + 1 ) );
 
@@ -235,9 +235,9 @@ namespace Belverel.SQLTools.Postgres
 						command.Parameters.AddWithValue( string.Format( "p{0}", (i + columns_edit.Count) + 1 ), 
 							GetColumnValue(Row[dc.ColumnName, DataRowVersion.Original]));
 					}
-					// Unlike insert and delete, the affected-row count is ignored here, so a
-					// missed match still gets accepted below.
-					command.ExecuteNonQuery();
+					// As for insert and delete, no matched row leaves the row pending.
+					if(command.ExecuteNonQuery() == 0) 
+						throw new Exception( "No rows updated!" );
 				}
 			}
 
@@ -331,7 +331,10 @@ namespace Belverel.SQLTools.Postgres
 
 		protected string EscapeObject( string owner, string name )
 		{
-			// Builds "owner"."name", e.g. public and Test give "public"."Test".
+			// Builds "owner"."name", e.g. public and Test give "public"."Test"; with no owner the
+			// name stands alone and the search path finds it.
+			if (owner.Length == 0)
+				return EscapeObject(name);
 			return string.Format("{0}{1}{2}.{3}{4}{5}", new object[] { PREFIX, owner, POSTFIX, PREFIX, name, POSTFIX});
 		}
 
@@ -370,7 +373,7 @@ namespace Belverel.SQLTools.Postgres
 				}
 
 				// Object FROM
-				Regex re3 = new Regex(@"FROM [\""\t\r\n]+(\w+)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+				Regex re3 = new Regex(@"FROM [\""\t\r\n]*(\w+)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 				m = re3.Match(sql);
 				if(m.Success)
 				{

@@ -200,17 +200,22 @@ namespace Belverel.SQLTools.Postgres
             {
                 // Hook up our Event handler
                 connection.StateChange += Connection_StateChange;
+                // Left uncommitted when an error is rethrown, so closing the connection rolls it back.
+                var transaction = connection.BeginTransaction();
 
                 foreach (var sqlCommand in cmdArray)
                 {
                     // A batch starting with USE switches the open connection to that database
-                    // instead of being sent as SQL; backticks are stripped from the name.
+                    // instead of being sent as SQL; backticks and brackets are stripped from the
+                    // name. A transaction cannot span databases, so the work so far is committed.
                     var match = Regex.Match(sqlCommand.Trim(), @"^USE ([][\w]+)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 
                     if (match.Success)
                     {
-                        dbname = match.Result("$1").Replace("`", "");
+                        dbname = match.Result("$1").Replace("`", "").Replace("[", "").Replace("]", "");
+                        transaction.Commit();
                         connection.ChangeDatabase(dbname);
+                        transaction = connection.BeginTransaction();
                     }
                     else
                     {
@@ -257,6 +262,7 @@ namespace Belverel.SQLTools.Postgres
                     }
                 }
 
+                transaction.Commit();
                 connection.Close();
             }
 
@@ -302,7 +308,7 @@ namespace Belverel.SQLTools.Postgres
 
                     if (match.Success)
                     {
-                        dbname = match.Result("$1").Replace("`", "");
+                        dbname = match.Result("$1").Replace("`", "").Replace("[", "").Replace("]", "");
                         connection.ChangeDatabase(dbname);
                     }
                     else
