@@ -241,6 +241,26 @@ namespace Belverel.SQLTools.Tests
         }
 
         [Fact]
+        public void SqLiteEditedDataSetWithoutAKeyWritesOnlyItsOwnRowAndFailsOnARowGoneFromTheFile()
+        {
+            var database = SqLite("create table null_test (id int, name text)\nGO\ninsert into null_test values (4, 'd'), (3, 'c'), (1, 'a'), (null, null)");
+            var dataset = new SqLiteSqlClientDataSet(database);
+            using (var conn = (IDbConnection)database.Connection.GetConnection("main"))
+                dataset.Execute(conn, "select * from null_test order by id desc");
+            var rows = new[] { dataset.Table.Rows[0], dataset.Table.Rows[1], dataset.Table.Rows[2] };
+            database.ExecuteSqlInTransaction(30, "delete from null_test where id = 4", true, null, null);
+
+            rows[2]["name"] = "z";
+            rows[1].Delete();
+            rows[0]["name"] = "y";
+
+            var left = new System.Collections.Generic.List<string>();
+            database.ExecuteSql(30, "select coalesce(name, 'null') from null_test order by id", (sql, table, readOnly) => left.Add(string.Join(",", Array.ConvertAll(table.Select(), r => r[0].ToString()))), null);
+            Assert.Equal(new[] { "null,z" }, left);
+            Assert.Equal("No rows updated!", rows[0].RowError);
+        }
+
+        [Fact]
         public void SqLiteNewTableScriptsItsColumnsAndIndexesDrop()
         {
             var database = SqLite("create table other (id int)");

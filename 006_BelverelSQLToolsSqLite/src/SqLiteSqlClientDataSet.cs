@@ -163,10 +163,10 @@ namespace Belverel.SQLTools.SqLite
             {
                 DataColumn dataColumn = (DataColumn)CompareColumns[iCols];
 
-                // "= ?" never matches NULL, so nullable columns also accept rows where the column
-                // IS NULL.
+                // "= ?" never matches NULL, so nullable columns compare with IS, which matches a
+                // NULL only to a NULL.
                 if (dataColumn.AllowDBNull) // Need to check for NULL Values
-                    iColumns.AppendFormat("({0} = ? OR {0} IS NULL)", EscapeObject(dataColumn.ColumnName), iCols + 1);
+                    iColumns.AppendFormat("({0} IS ?)", EscapeObject(dataColumn.ColumnName), iCols + 1);
                 else
                     iColumns.AppendFormat("({0} = ?)", EscapeObject(dataColumn.ColumnName), iCols + 1);
 
@@ -227,7 +227,7 @@ namespace Belverel.SQLTools.SqLite
                 DataColumn dataColumn = (DataColumn)CompareColumns[iCols];
 
                 if (dataColumn.AllowDBNull) // Need to check for NULL Values
-                    iColumns.AppendFormat("({0} = ? OR {0} IS NULL)", EscapeObject(dataColumn.ColumnName), iCols + columns_edit.Count + 1);
+                    iColumns.AppendFormat("({0} IS ?)", EscapeObject(dataColumn.ColumnName), iCols + columns_edit.Count + 1);
                 else
                     iColumns.AppendFormat("({0} = ?)", EscapeObject(dataColumn.ColumnName), iCols + columns_edit.Count + 1);
 
@@ -255,8 +255,11 @@ namespace Belverel.SQLTools.SqLite
                         sqlCmd.Parameters.AddWithValue(string.Format("@p{0}", iCols + columns_edit.Count + 1), GetColumnValue(Row[dataColumn.ColumnName, DataRowVersion.Original]));
                     }
                     
-                    // Unlike insert and delete, the affected row count is not checked here.
-                    sqlCmd.ExecuteNonQuery();
+                    // As for insert and delete, no matched row leaves the row pending.
+                    if (sqlCmd.ExecuteNonQuery() == 0)
+                    {
+                        throw new Exception("No rows updated!");
+                    }
                 }
             }
 

@@ -46,7 +46,7 @@ namespace Belverel.SQLTools.SqLite
                 script.AppendFormat(" INDEX {0} ON {1} (", _Table.GetQualifiedName(Name), _Table.GetQualifiedName(_Table.Name));
                 for (int loop = 0; loop < KeyColumns.Count; loop++)
                 {
-                    script.Append(KeyColumns[loop].Name);
+                    script.Append(_Table.EscapeObject(KeyColumns[loop].Name));
                     // Every key column must be a SqlKeyColumn; ascending order stays implicit, so
                     // only DESC is written.
                     if (((SqlKeyColumn) KeyColumns[loop]).Sort == SqlKeyColumn.SortOrder.Descending)

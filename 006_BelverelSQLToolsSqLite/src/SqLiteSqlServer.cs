@@ -170,7 +170,7 @@ namespace Belverel.SQLTools.SqLite
             {
                 using (var cmd = new SQLiteCommand("pragma database_list", sqlConn))
                 {
-                    var  reader = cmd.ExecuteReader();
+                    using (var reader = cmd.ExecuteReader())
                     while (reader.Read())
                     {
                         dbs.Add(new SqLiteSqlDatabase(connection, DbHelper.GetValue(reader, "name", "main")));
@@ -196,7 +196,7 @@ namespace Belverel.SQLTools.SqLite
                 // The type filter leaves out indexes and triggers, which sqlite_master also lists.
                 using (var cmd = new SQLiteCommand("select * FROM sqlite_master WHERE type IN ('table', 'view')", sqlConn))
                 {
-                    var reader = cmd.ExecuteReader();
+                    using (var reader = cmd.ExecuteReader())
                     while (reader.Read())
                     {
                         // Matched case-insensitively. Rows of any other type are ignored.
