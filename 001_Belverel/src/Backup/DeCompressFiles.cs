@@ -64,9 +64,8 @@ namespace Belverel.Backup
 				baseDir += Path.DirectorySeparatorChar;
 			}
 
-			ZipLib.Zip.ZipInputStream zipfile = new ZipLib.Zip.ZipInputStream(File.OpenRead(zipFile));
 			ZipLib.Zip.ZipEntry theEntry;
-			
+			using (ZipLib.Zip.ZipInputStream zipfile = new ZipLib.Zip.ZipInputStream(File.OpenRead(zipFile)))
 			while ((theEntry = zipfile.GetNextEntry()) != null) 
 			{    
 				string pathToZip	= Path.GetDirectoryName(theEntry.Name);
@@ -115,7 +114,6 @@ namespace Belverel.Backup
 					streamWriter.Close();
 				}
 			}
-			zipfile.Close();
 		}
 	}
 }

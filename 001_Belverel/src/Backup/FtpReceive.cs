@@ -33,9 +33,9 @@ namespace Belverel.Backup
 			bool recurse = v_recurse.GetBoolean();
 
 
+			FtpClient ftp = new FtpClient();
 			try
 			{
-				FtpClient ftp = new FtpClient();
 				ftp.Server = ExpandControlCommands(task, v_ftpcomputer.GetString());
 				ftp.Username = ExpandControlCommands(task, v_ftpusername.GetString());
 				ftp.Password = ExpandControlCommands(task, v_ftppassword.GetString());
@@ -53,12 +53,11 @@ namespace Belverel.Backup
 
 				DirectoryCopy(ftp, ExpandControlCommands(task, v_workdir.GetString()), sFileMask, recurse);
 
-				ftp.Close();
-
 			}
-			catch
+			finally
 			{
-				throw;
+				// Closed on every path, also when a step after the login throws.
+				ftp.Close();
 			}
 			return 0;
 		}

@@ -30,9 +30,9 @@ namespace Belverel.Backup
 			bool recurse = v_recurse.GetBoolean();
 
 
+			FtpClient ftp = new FtpClient();
 			try
 			{
-				FtpClient ftp = new FtpClient();
 				ftp.Server = ExpandControlCommands(task, v_ftpcomputer.GetString());
 				ftp.Username = ExpandControlCommands(task, v_ftpusername.GetString());
 				ftp.Password = ExpandControlCommands(task, v_ftppassword.GetString());
@@ -50,12 +50,11 @@ namespace Belverel.Backup
 
 				DirectoryCopy(ftp, ExpandControlCommands(task, v_workdir.GetString()), sFileMask, recurse);
 
-				ftp.Close();
-
 			}
-			catch
+			finally
 			{
-				throw;
+				// Closed on every path, also when a step after the login throws.
+				ftp.Close();
 			}
 			return 0;
 		}

@@ -25,7 +25,7 @@ namespace Belverel.Backup
 					ps.Arguments = ExpandControlCommands( task, pCmdLine.GetString());
 				}
 
-				Process p = Process.Start(ps);
+				using (Process p = Process.Start(ps))
 				// Polls every half second until the process has exited.
 				while (!p.HasExited)
 				{

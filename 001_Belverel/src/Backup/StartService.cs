@@ -31,17 +31,19 @@ namespace Belverel.Backup
             if (NVServiceName != null)
             {
                 // The "." machine name means the local computer.
-                ServiceController controller = new ServiceController(ExpandControlCommands(task, NVServiceName.GetString()) ,".");
-                Thread.Sleep(1000);
-                // A service that is already running is left as it is and counts as success without
-                // a restart.
-                if (controller.Status != ServiceControllerStatus.Running)
-                    controller.Start();
-                // WaitForStatus throws when the wait time runs out. The exception reaches
-                // Task.RunTask, which reports Fail and runs the OnFail tasks.
-                controller.WaitForStatus(ServiceControllerStatus.Running, MaxFindServiceTime);
-                if (controller.Status == ServiceControllerStatus.Running)
-                    return 0;
+                using (ServiceController controller = new ServiceController(ExpandControlCommands(task, NVServiceName.GetString()) ,"."))
+                {
+                    Thread.Sleep(1000);
+                    // A service that is already running is left as it is and counts as success without
+                    // a restart.
+                    if (controller.Status != ServiceControllerStatus.Running)
+                        controller.Start();
+                    // WaitForStatus throws when the wait time runs out. The exception reaches
+                    // Task.RunTask, which reports Fail and runs the OnFail tasks.
+                    controller.WaitForStatus(ServiceControllerStatus.Running, MaxFindServiceTime);
+                    if (controller.Status == ServiceControllerStatus.Running)
+                        return 0;
+                }
             }
             return -1;
         }

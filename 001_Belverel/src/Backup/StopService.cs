@@ -30,17 +30,19 @@ namespace Belverel.Backup
 
             if (NVServiceName != null)
             {
-                ServiceController controller = new ServiceController(ExpandControlCommands(task, NVServiceName.GetString()) , ".");
-                Thread.Sleep(1000);
-                // A service that is already stopped is not sent a stop request and counts as
-                // success.
-                if (controller.Status != ServiceControllerStatus.Stopped)
-                    controller.Stop();
-                // If the wait runs out, WaitForStatus throws instead of returning. The exception
-                // reaches Task.RunTask, which reports Fail and runs OnFail.
-                controller.WaitForStatus(ServiceControllerStatus.Stopped, MaxFindServiceTime);
-                if (controller.Status == ServiceControllerStatus.Stopped)
-                    return 0;
+                using (ServiceController controller = new ServiceController(ExpandControlCommands(task, NVServiceName.GetString()) , "."))
+                {
+                    Thread.Sleep(1000);
+                    // A service that is already stopped is not sent a stop request and counts as
+                    // success.
+                    if (controller.Status != ServiceControllerStatus.Stopped)
+                        controller.Stop();
+                    // If the wait runs out, WaitForStatus throws instead of returning. The exception
+                    // reaches Task.RunTask, which reports Fail and runs OnFail.
+                    controller.WaitForStatus(ServiceControllerStatus.Stopped, MaxFindServiceTime);
+                    if (controller.Status == ServiceControllerStatus.Stopped)
+                        return 0;
+                }
             }
             return -1;
         }

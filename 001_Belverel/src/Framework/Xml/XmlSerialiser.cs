@@ -33,12 +33,14 @@ namespace Belverel.Framework.Xml
                 {
                     // A new UTF8Encoding() writes no byte-order mark. The file is created or
                     // overwritten at fileName.
-                    System.Xml.XmlTextWriter w = new System.Xml.XmlTextWriter(fileName, new System.Text.UTF8Encoding());
-                    w.Formatting = System.Xml.Formatting.Indented;
-                    ((IXmlClassWriter)theObject).WriteXml(w );
-                    // Close flushes the buffered XML to the file; the file is complete only after
-                    // this call.
-                    w.Close();
+                    using (System.Xml.XmlTextWriter w = new System.Xml.XmlTextWriter(fileName, new System.Text.UTF8Encoding()))
+                    {
+                        w.Formatting = System.Xml.Formatting.Indented;
+                        ((IXmlClassWriter)theObject).WriteXml(w );
+                        // Close flushes the buffered XML to the file; the file is complete only
+                        // after this call.
+                        w.Close();
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -49,11 +49,13 @@ namespace Belverel.Framework.Xml
         /// <param name="callback"></param>
         public void WalkXml(string fileName, WalkCallbackWithPath callback)
         {
-            // The file overloads open the file directly. The reader is closed after the walk
-            // returns normally.
-            XmlReader r = new XmlTextReader(fileName) { XmlResolver = null };
-            WalkXml(r, callback);
-            r.Close();
+            // The file overloads open the file directly. The reader is closed after the walk,
+            // also when it throws.
+            using (XmlReader r = new XmlTextReader(fileName) { XmlResolver = null })
+            {
+                WalkXml(r, callback);
+                r.Close();
+            }
         }
 
         /// <summary>
@@ -75,9 +77,11 @@ namespace Belverel.Framework.Xml
         /// <param name="callback"></param>
         public void WalkXml(string fileName, WalkCallback callback)
         {
-            XmlReader r = new XmlTextReader(fileName) { XmlResolver = null };
-            WalkXml(r, callback);
-            r.Close();
+            using (XmlReader r = new XmlTextReader(fileName) { XmlResolver = null })
+            {
+                WalkXml(r, callback);
+                r.Close();
+            }
         }
 
         /// <summary>

@@ -42,7 +42,10 @@ namespace Belverel.Framework.Messaging.Smtp
                     catch(DLLS.SocketException ex)
                     {
                         if( (i == connectionArgs.SmtpServers.Count - 1) && (j == connectionArgs.Retries) )
+                        {
+                            tcpClient.Close();
                             throw new SmtpClientConnectionException(ex.Message, ex);
+                        }
                         continue;
                     }
                     return;

@@ -61,7 +61,7 @@ namespace Belverel.Framework.Messaging.Smtp
             }
             set
             {
-                IOBase.CheckForNull(this.password);
+                IOBase.CheckForNull(value);
                 this.password = value;
             }
         }
