@@ -179,7 +179,8 @@ namespace Belverel.Backup
 		/// <summary>
 		/// Returns the folder of the target's file whose name matches fileName case-insensitively,
 		/// read from master's sysaltfiles, which also lists a database left restoring. With no
-		/// match it falls back to sysdatabases. Connection and query errors here are not caught and end the task.
+		/// match it falls back to sysdatabases. Connection and query errors here are not caught
+		/// and end the task.
 		/// </summary>
 		private string GetDatabaseDataPath(SqlConnection theDatabase, string databaseName, string fileName)
 		{

@@ -256,7 +256,7 @@ namespace Belverel.SQLImport.Connection
 		// A toggle only switches the login fields; what the user typed in them stays.
 		private void radioWindows_CheckedChanged(object sender, System.EventArgs e)
 		{
-			labelUserName.Enabled = labelPassword.Enabled = textUserName.Enabled = textPassword.Enabled = radioSQL.Checked;
+			radioSQL_CheckedChanged(sender, e);
 		}
 
 		private void radioSQL_CheckedChanged(object sender, System.EventArgs e)

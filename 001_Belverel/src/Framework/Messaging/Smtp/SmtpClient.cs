@@ -1196,8 +1196,6 @@ namespace Belverel.Framework.Messaging.Smtp {
     /// </summary>
     /// <returns>An IAsyncResult that references the asynchronous send.</returns>
     public IAsyncResult BeginSend(IEmailMessage emailMessage) {
-      IOBase.CheckForNull(emailMessage);
-      this.emailMessage = emailMessage;
       return BeginSend(null,null,emailMessage);
     }
 
