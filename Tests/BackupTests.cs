@@ -78,7 +78,7 @@ namespace Belverel.SQLTools.Tests
             Assert.Equal(0, Run("<Task name=\"CompressFiles\"><NVCollection>" + NV("WorkDir", dir + "/src/") +
                 NV("ZipFileName", "out.zip") + NV("FileMask", "*.bak") + "</NVCollection></Task>"));
 
-            using (var zip = new Belverel.ZipLib.Zip.ZipInputStream(File.OpenRead(Path.Combine(dir, "src", "out.zip"))))
+            using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(File.OpenRead(Path.Combine(dir, "src", "out.zip"))))
             {
                 Assert.Equal("a.bak", zip.GetNextEntry().Name);
                 Assert.Equal("sub/b.bak", zip.GetNextEntry().Name);
@@ -90,10 +90,10 @@ namespace Belverel.SQLTools.Tests
         {
             var data = new byte[3000];
             new Random(2).NextBytes(data);
-            using (var zip = new Belverel.ZipLib.Zip.ZipOutputStream(File.Create(Path.Combine(dir, "folders.zip"))))
+            using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(File.Create(Path.Combine(dir, "folders.zip"))))
             {
-                zip.PutNextEntry(new Belverel.ZipLib.Zip.ZipEntry("sub/"));
-                zip.PutNextEntry(new Belverel.ZipLib.Zip.ZipEntry("sub/c.bin"));
+                zip.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("sub/"));
+                zip.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("sub/c.bin"));
                 zip.Write(data, 0, data.Length);
             }
 

@@ -7,6 +7,7 @@
  */
 using System;
 using System.IO;
+using ICSharpCode.SharpZipLib.Zip;
 using System.Threading;
 
 namespace Belverel.Backup
@@ -53,7 +54,7 @@ namespace Belverel.Backup
 			
 			using (FileStream fs = File.Create(zipFileName))
 			{
-				using (ZipLib.Zip.ZipOutputStream zStream = new ZipLib.Zip.ZipOutputStream(fs))
+				using (ZipOutputStream zStream = new ZipOutputStream(fs))
 				{
 					// path and srcPath start out equal; path stays fixed as the root for entry
 					// names while srcPath moves down the tree.
@@ -65,7 +66,7 @@ namespace Belverel.Backup
 			}
 		}
 
-		private void ZipDirectory(string zipFileName, ZipLib.Zip.ZipOutputStream ZipStream, string path, string srcPath, string fileMask, bool resurse)
+		private void ZipDirectory(string zipFileName, ZipOutputStream ZipStream, string path, string srcPath, string fileMask, bool resurse)
 		{
 			foreach (string filePath in Directory.GetFiles(srcPath,fileMask)) 
 			{
@@ -111,7 +112,7 @@ namespace Belverel.Backup
 			}
 		}
 
-        private void ZipFile(string path, string fileName, ZipLib.Zip.ZipOutputStream ZipStream)
+        private void ZipFile(string path, string fileName, ZipOutputStream ZipStream)
         {
 			// Compression level 6 is set after each entry is opened and before its data is
 			// written.
@@ -125,7 +126,7 @@ namespace Belverel.Backup
 				string entryPath = fileName.Substring(path.TrimEnd('\\', '/').Length + 1).Replace(@"\","/");
 
 				// Create the Entry
-				ZipLib.Zip.ZipEntry ent = new ZipLib.Zip.ZipEntry( entryPath );
+				ZipEntry ent = new ZipEntry( entryPath );
 
 				// Put the entry
 				ZipStream.PutNextEntry(ent);

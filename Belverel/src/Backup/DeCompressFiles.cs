@@ -5,6 +5,7 @@
  */
 using System;
 using System.IO;
+using ICSharpCode.SharpZipLib.Zip;
 
 namespace Belverel.Backup
 {
@@ -64,8 +65,8 @@ namespace Belverel.Backup
 				baseDir += Path.DirectorySeparatorChar;
 			}
 
-			ZipLib.Zip.ZipEntry theEntry;
-			using (ZipLib.Zip.ZipInputStream zipfile = new ZipLib.Zip.ZipInputStream(File.OpenRead(zipFile)))
+			ZipEntry theEntry;
+			using (ZipInputStream zipfile = new ZipInputStream(File.OpenRead(zipFile)))
 			while ((theEntry = zipfile.GetNextEntry()) != null) 
 			{    
 				string pathToZip	= Path.GetDirectoryName(theEntry.Name);
