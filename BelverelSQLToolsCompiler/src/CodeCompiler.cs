@@ -51,18 +51,18 @@ namespace Belverel.SQLTools.Compiler
             set { className = value; }
         }
 
-        private string lanuguage;
-        public string Lanuguage
+        private string language;
+        public string Language
         {
-            get { return lanuguage; }
-            set { lanuguage = value; }
+            get { return language; }
+            set { language = value; }
         }
 
-        private List<string> referencedAssembiles = new List<string>();
-        public List<string> ReferencedAssembiles
+        private List<string> referencedAssemblies = new List<string>();
+        public List<string> ReferencedAssemblies
         {
-            get { return referencedAssembiles; }
-            set { referencedAssembiles = value; }
+            get { return referencedAssemblies; }
+            set { referencedAssemblies = value; }
         }
 
         private List<string> importNamespaces = new List<string>();
@@ -74,7 +74,7 @@ namespace Belverel.SQLTools.Compiler
 
         public CodeCompiler()
         {
-            lanuguage = "C#";
+            language = "C#";
             defaultNamespace = "CodeCompiler";
             // A fresh name per instance, e.g. "AutoClass_1A2B3C4D", lets several templates compile
             // into the same AppDomain without type name clashes; CreateInstance depends on this
@@ -82,7 +82,7 @@ namespace Belverel.SQLTools.Compiler
             className = string.Format("AutoClass_{0}", Guid.NewGuid().GetHashCode().ToString("X8"));
             // "System" is always referenced and imported, even when directives are found and the
             // defaults are skipped.
-            referencedAssembiles.Add("System");
+            referencedAssemblies.Add("System");
             importNamespaces.Add("System");
         }
 
@@ -109,7 +109,7 @@ namespace Belverel.SQLTools.Compiler
         public string GenerateClass(StreamReader sr)
         {
             // Directives must be parsed before a generator is chosen, since a Language directive
-            // can change Lanuguage.
+            // can change Language.
             string templateText = ParseDirectives(sr);
 
             DefaultCodeCompiler compiler = CodeCompilerFactory();
@@ -117,7 +117,7 @@ namespace Belverel.SQLTools.Compiler
             {
                 return compiler.GenerateClass(this, templateText);
             }
-            // Null means Lanuguage held something other than C# or VB.NET.
+            // Null means Language held something other than C# or VB.NET.
             return null;
         }
 
@@ -137,7 +137,7 @@ namespace Belverel.SQLTools.Compiler
                 // Adds the folder of this assembly as a library path, so bare names such as
                 // "Belverel.SQLTools.Common.dll" resolve next to the tool.
                 parameters.CompilerOptions = compiler.CompilerOptions();
-                foreach (string assemb in ReferencedAssembiles)
+                foreach (string assemb in ReferencedAssemblies)
                 {
                     // Each entry is a bare assembly name; ".dll" is appended here, so a directive
                     // that already ends in ".dll" becomes "x.dll.dll".
@@ -183,7 +183,7 @@ namespace Belverel.SQLTools.Compiler
         {
             DefaultCodeCompiler compiler = null;
             // Comparison is case-insensitive, so "c#" and "vb.net" are accepted.
-            switch (Lanuguage.ToUpper())
+            switch (Language.ToUpper())
             {
                 case "C#":
                     compiler = new CSharpCodeCompiler();
@@ -197,7 +197,7 @@ namespace Belverel.SQLTools.Compiler
 
         private string ParseDirectives(StreamReader sr)
         {
-            int c = 0;
+            int directiveCount = 0;
             using (MemoryStream writerStream = new MemoryStream())
             {
                 using (StreamWriter writer = new StreamWriter(writerStream))
@@ -213,7 +213,7 @@ namespace Belverel.SQLTools.Compiler
                             if (directiveRegEx.Match(input).Success)
                             {
                                 ProcessDirectives(input);
-                                c++;
+                                directiveCount++;
                             }
                             else
                             {
@@ -232,7 +232,7 @@ namespace Belverel.SQLTools.Compiler
                     // Defaults are loaded only when the template holds no directive at all; one
                     // directive of any kind disables every default reference, import and base
                     // class.
-                    if (c == 0)
+                    if (directiveCount == 0)
                     {
                         LoadDefaultDirectives();
                     }
@@ -251,12 +251,12 @@ namespace Belverel.SQLTools.Compiler
         protected virtual void LoadDefaultDirectives()
         {
             //Add Default References..
-            ReferencedAssembiles.Add("Belverel.SQLTools.Common");
-            // These names are also added to ReferencedAssembiles on top of "System", so the list
+            ReferencedAssemblies.Add("Belverel.SQLTools.Common");
+            // These names are also added to ReferencedAssemblies on top of "System", so the list
             // ends up with five entries by default.
-            ReferencedAssembiles.Add("Belverel.SQLTools.MsSql");
-            ReferencedAssembiles.Add("Belverel.SQLTools.MsAccess");
-            ReferencedAssembiles.Add("Belverel.SQLTools.MySql");
+            ReferencedAssemblies.Add("Belverel.SQLTools.MsSql");
+            ReferencedAssemblies.Add("Belverel.SQLTools.MsAccess");
+            ReferencedAssemblies.Add("Belverel.SQLTools.MySql");
 
             //Add Default Imports
             ImportNamespaces.Add("System.IO");
@@ -283,9 +283,7 @@ namespace Belverel.SQLTools.Compiler
             m = referenceRegEx.Match(line);
             if (m.Success)
             {
-                string dllLocation = m.Result("$1");
-
-                ReferencedAssembiles.Add(dllLocation);
+                ReferencedAssemblies.Add(m.Result("$1"));
                 return;
             }
 
@@ -299,7 +297,7 @@ namespace Belverel.SQLTools.Compiler
             if (m.Success)
             {
                 // Upper-cased to match the factory's switch labels.
-                Lanuguage = m.Result("$1").ToUpper();
+                Language = m.Result("$1").ToUpper();
             }
         }
     }
@@ -625,17 +623,17 @@ namespace Belverel.SQLTools.Compiler
                 for (int i = 0; i < escapeCharPositions.Count; i++)
                 {
                     //Add strings..
-                    string x = line.Substring(position, escapeCharPositions[i] - position);
+                    string text = line.Substring(position, escapeCharPositions[i] - position);
                     // Empty runs between adjacent special characters are skipped so no "" pieces
                     // are written.
-                    if (escapeCharPositions[i] != i && x.Length > 0)
+                    if (escapeCharPositions[i] != i && text.Length > 0)
                     {
                         if (appendCount > 0)
                         {
                             outString.Append(" + ");
                         }
                         outString.Append("\"");
-                        outString.Append(x);
+                        outString.Append(text);
                         outString.Append("\"");
                         appendCount++;
                     }

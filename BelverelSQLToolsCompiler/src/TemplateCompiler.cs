@@ -45,13 +45,9 @@ namespace Belverel.SQLTools.Compiler
                 Assembly asm = codeComp.CompileClass(code, results);
                 if (asm != null)
                 {
-                    object t = codeComp.CreateInstance(asm);
-                    if (t != null)
-                    {
-                        // Null is also returned when the class does not derive from
-                        // StreamWriterTemplateBase, since "as" yields null.
-                        return t as StreamWriterTemplateBase;
-                    }
+                    // Null is also returned when the class does not derive from
+                    // StreamWriterTemplateBase, since "as" yields null.
+                    return codeComp.CreateInstance(asm) as StreamWriterTemplateBase;
                 }
             }
             return null;
