@@ -48,7 +48,7 @@ namespace Belverel.SQLTools.Postgres
 							// FillSchema runs after Fill so key, AutoIncrement and ReadOnly
 							// metadata land on the columns already loaded.
 							npgda.FillSchema( this, SchemaType.Source );
-							// Try to Set Auto Increment Seeeds!
+							// Try to Set Auto Increment Seeds!
 							foreach(DataTable dt in Tables) 
 							{
 								
@@ -103,9 +103,7 @@ namespace Belverel.SQLTools.Postgres
 
 			for(int i = 0; i < columns_edit.Count; i++) 
 			{
-				// The format string is just ":pN", so the extra arguments are never placed; the
-				// text becomes ":p1", ":p2" and so on.
-				sqlb.AppendFormat( string.Format( ":p{0}", i + 1 ), EscapeObject( (string)columns_edit[i] ), i + 1 );
+				sqlb.AppendFormat( ":p{0}", i + 1 );
 				if(i < columns_edit.Count - 1) 
 				{
 					sqlb.Append( ", " );

@@ -22,18 +22,15 @@ namespace Belverel.SQLTools.Postgres
 				this.Unique = (description.IndexOf("CREATE UNIQUE INDEX", StringComparison.OrdinalIgnoreCase) > -1);
 				// Only the text between the first "(" and the first ")" is read. With no such
 				// pair, or "(" at position 0, no key columns are added.
-				int num = description.IndexOf("(");
-				int num2 = description.IndexOf(")");
-				if (num > 0 && num2 > num)
+				int open = description.IndexOf("(");
+				int close = description.IndexOf(")");
+				if (open > 0 && close > open)
 				{
-					string[] array = description.Substring(num + 1, num2 - num - 1).Split(new char[]
-					{
-						','
-					});
-					foreach (string searchValue in array)
+					string[] columnNames = description.Substring(open + 1, close - open - 1).Split(',');
+					foreach (string columnName in columnNames)
 					{
 						// Quotes and spaces are stripped, so ("a", b) yields key columns a and b.
-						string name = searchValue.Replace("\"", string.Empty).Trim();
+						string name = columnName.Replace("\"", string.Empty).Trim();
 						base.KeyColumns.Add(new SqlKeyColumn(base.Database, -1, name, null, 0, -1));
 					}
 				}
@@ -57,19 +54,19 @@ namespace Belverel.SQLTools.Postgres
 					}
 					stringBuilder.AppendFormat("INDEX {0} ON {1} ", this.Name, this._Table.GetQualifiedName(this._Table.Name));
 					stringBuilder.Append("(");
-					bool flag = false;
-					foreach (SqlKeyColumn obj in base.KeyColumns)
+					bool separate = false;
+					foreach (SqlKeyColumn keyColumn in base.KeyColumns)
 					{
-						if (flag)
+						if (separate)
 						{
 							stringBuilder.Append(", ");
 						}
-						stringBuilder.Append(obj.Name);
-						if (obj.Sort != SqlKeyColumn.SortOrder.None)
+						stringBuilder.Append(keyColumn.Name);
+						if (keyColumn.Sort != SqlKeyColumn.SortOrder.None)
 						{
 							stringBuilder.Append(" DESC");
 						}
-						flag = true;
+						separate = true;
 					}
 					stringBuilder.Append(") ");
 				}
@@ -87,19 +84,19 @@ namespace Belverel.SQLTools.Postgres
 						stringBuilder.Append("UNIQUE ");
 					}
 					stringBuilder.Append("(");
-					bool flag2 = false;
-					foreach (SqlKeyColumn obj2 in base.KeyColumns)
+					bool separate = false;
+					foreach (SqlKeyColumn keyColumn in base.KeyColumns)
 					{
-						if (flag2)
+						if (separate)
 						{
 							stringBuilder.Append(", ");
 						}
-						stringBuilder.Append(obj2.Name);
-						if (obj2.Sort != SqlKeyColumn.SortOrder.None)
+						stringBuilder.Append(keyColumn.Name);
+						if (keyColumn.Sort != SqlKeyColumn.SortOrder.None)
 						{
 							stringBuilder.Append(" DESC");
 						}
-						flag2 = true;
+						separate = true;
 					}
 					stringBuilder.Append(") ");
 				}

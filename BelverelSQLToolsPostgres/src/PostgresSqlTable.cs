@@ -199,17 +199,17 @@ namespace Belverel.SQLTools.Postgres
                 else
                     sql.AppendFormat("\t{0} {1}", EscapeObject(dc.Name), dc.DataTypeName);
 
-                if (((SqlColumn)Columns[i]).PrimaryKey)
+                if (dc.PrimaryKey)
                     sql.Append(" PRIMARY KEY");
 
-                if (((SqlColumn)Columns[i]).Nullable)
+                if (dc.Nullable)
                     sql.Append(" NULL");
                 else
                     sql.Append(" NOT NULL");
 
                 // A default is scripted only when both the default object and its value are set.
-                if (((SqlColumn)Columns[i]).Default != null && ((SqlColumn)Columns[i]).Default.Default != null)
-                    sql.AppendFormat(" DEFAULT {0}", ((SqlColumn)Columns[i]).Default.Default);
+                if (dc.Default != null && dc.Default.Default != null)
+                    sql.AppendFormat(" DEFAULT {0}", dc.Default.Default);
 
                 // Commas go between columns only, so the last column line has none before the
                 // closing bracket.
