@@ -107,9 +107,9 @@ namespace Belverel.SQLTools.SqLite
 
             for (int iCols = 0; iCols < columns_edit.Count; iCols++)
             {
-                // Placeholders are positional. The format arguments are not used, and values bind
-                // in the order the parameters are added below.
-                iColumns.AppendFormat("?", EscapeObject((string)columns_edit[iCols]), iCols + 1);
+                // Placeholders are positional: values bind in the order the parameters are added
+                // below.
+                iColumns.Append("?");
 
                 if (iCols < columns_edit.Count - 1)
                     iColumns.Append(", ");
@@ -166,9 +166,9 @@ namespace Belverel.SQLTools.SqLite
                 // "= ?" never matches NULL, so nullable columns compare with IS, which matches a
                 // NULL only to a NULL.
                 if (dataColumn.AllowDBNull) // Need to check for NULL Values
-                    iColumns.AppendFormat("({0} IS ?)", EscapeObject(dataColumn.ColumnName), iCols + 1);
+                    iColumns.AppendFormat("({0} IS ?)", EscapeObject(dataColumn.ColumnName));
                 else
-                    iColumns.AppendFormat("({0} = ?)", EscapeObject(dataColumn.ColumnName), iCols + 1);
+                    iColumns.AppendFormat("({0} = ?)", EscapeObject(dataColumn.ColumnName));
 
                 if (iCols < CompareColumns.Count - 1)
                     iColumns.Append(" AND ");
@@ -215,7 +215,7 @@ namespace Belverel.SQLTools.SqLite
             {
                 // SET values take positions 1..n. The WHERE values follow from n+1, so with 2
                 // edited and 3 compare columns the WHERE uses positions 3 to 5.
-                iColumns.AppendFormat("{0} = ?", EscapeObject((string)columns_edit[iCols]), iCols + 1);
+                iColumns.AppendFormat("{0} = ?", EscapeObject((string)columns_edit[iCols]));
 
                 if (iCols < columns_edit.Count - 1)
                     iColumns.Append(", ");
@@ -227,9 +227,9 @@ namespace Belverel.SQLTools.SqLite
                 DataColumn dataColumn = (DataColumn)CompareColumns[iCols];
 
                 if (dataColumn.AllowDBNull) // Need to check for NULL Values
-                    iColumns.AppendFormat("({0} IS ?)", EscapeObject(dataColumn.ColumnName), iCols + columns_edit.Count + 1);
+                    iColumns.AppendFormat("({0} IS ?)", EscapeObject(dataColumn.ColumnName));
                 else
-                    iColumns.AppendFormat("({0} = ?)", EscapeObject(dataColumn.ColumnName), iCols + columns_edit.Count + 1);
+                    iColumns.AppendFormat("({0} = ?)", EscapeObject(dataColumn.ColumnName));
 
                 if (iCols < CompareColumns.Count - 1)
                     iColumns.Append(" AND ");
@@ -316,7 +316,7 @@ namespace Belverel.SQLTools.SqLite
                 {
                     DataColumn dataColumn = (DataColumn)UniqueColumns[iCols];
 
-                    iColumns.AppendFormat("{0} = ?", EscapeObject(dataColumn.ColumnName), iCols + 1);
+                    iColumns.AppendFormat("{0} = ?", EscapeObject(dataColumn.ColumnName));
 
                     if (iCols < UniqueColumns.Count - 1)
                         iColumns.Append(" AND ");

@@ -18,9 +18,9 @@ namespace Belverel.SQLTools.SqLite
         }
     }
 
-    public class SqlLiteSqlKeyColumn : SqlKeyColumn
+    public class SqLiteSqlKeyColumn : SqlKeyColumn
     {
-        public SqlLiteSqlKeyColumn(SqlDatabase database, int id, string name, string datatypename, int nullable, int length) : base(database, id, name, datatypename, nullable, length) { }
+        public SqLiteSqlKeyColumn(SqlDatabase database, int id, string name, string datatypename, int nullable, int length) : base(database, id, name, datatypename, nullable, length) { }
     }
 
     /// <summary>

@@ -295,7 +295,7 @@ namespace Belverel.SQLTools.SqLite
                     var indexInfo = GetDataTable(table.Database, $"pragma index_xinfo({table.GetQualifiedName(name)})");
                     var cols = table.Columns;
 
-                    var kys = new SqlObjectCollection();
+                    var keys = new SqlObjectCollection();
 
                     // Index entries that are not table columns have no name and are skipped
                     foreach (DataRow keyInfo in indexInfo.Rows)
@@ -310,7 +310,7 @@ namespace Belverel.SQLTools.SqLite
                             {
                                 // Every key gets position 0. Key order follows the row order of
                                 // index_xinfo.
-                                kys.Add(new SqlLiteSqlKeyColumn(table.Database, 0, columnName, col.DataTypeName, col.Nullable ? 1 : 0, col.Length)
+                                keys.Add(new SqLiteSqlKeyColumn(table.Database, 0, columnName, col.DataTypeName, col.Nullable ? 1 : 0, col.Length)
                                 {                                    
                                     Sort = desc ? SqlKeyColumn.SortOrder.Descending : SqlKeyColumn.SortOrder.Ascending
                                 });
@@ -319,7 +319,7 @@ namespace Belverel.SQLTools.SqLite
                     }
 
                     // An index is added even when none of its keys matched a table column.
-                    indexes.Add(new SqLiteSqlIndex(table, kys, name, string.Empty, null));
+                    indexes.Add(new SqLiteSqlIndex(table, keys, name, string.Empty, null));
                 }
             }
 

@@ -135,7 +135,7 @@ namespace Belverel.SQLTools.SqLite
         {
             // Opens and disposes straight away. A failure surfaces as an exception, never as
             // false.
-            using((SQLiteConnection)GetConnection())
+            using (GetConnection())
             {
 
             }
