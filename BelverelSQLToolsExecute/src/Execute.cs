@@ -1,8 +1,6 @@
 using System;
 using System.Text;
 using System.IO;
-using System.Data.SqlClient;
-using System.Threading;
 using Belverel.SQLTools.Common;
 namespace Belverel.SQLTools.Execute 
 {
@@ -51,7 +49,7 @@ namespace Belverel.SQLTools.Execute
                     }
                     else
                     {
-                        throw new FileNotFoundException(String.Format("SQL Script File Not Found"), sqlFileName);
+                        throw new FileNotFoundException("SQL Script File Not Found", sqlFileName);
                     }
                 }
             }
@@ -165,8 +163,8 @@ namespace Belverel.SQLTools.Execute
                     logWriter.WriteLine(String.Format("Command Batch Started On {0} at {1}\r\n", DateTime.Now.ToLongDateString(), DateTime.Now.ToLongTimeString()));
                 }
 
-                Execute actionTask = new Execute(server, timeout);
-                returnValue = actionTask.Run(sqlscript, database);
+                Execute execute = new Execute(server, timeout);
+                returnValue = execute.Run(sqlscript, database);
             }
             catch (Exception Ex)
             {

@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using System.Xml.Serialization; 
-using System.Runtime.Remoting.Lifetime;
-using System.Reflection;
 using Belverel.SQLTools.Common;
 
 namespace Belverel.SQLTools.Execute
@@ -17,7 +14,7 @@ namespace Belverel.SQLTools.Execute
         {
             get
             {
-                return System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                return Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             }
         }
 
