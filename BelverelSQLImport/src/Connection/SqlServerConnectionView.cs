@@ -408,16 +408,16 @@ namespace Belverel.SQLImport.Connection
 
 			foreach (string currentItem in listServers.Items)
 			{
-				bool addCurr = false;
+				bool listed = false;
 				foreach (string currAdd in addList)
 				{
 					if (string.Compare(currentItem, currAdd, true) == 0)
 					{
-						addCurr = true;
+						listed = true;
 						break;
 					}
 				}
-				if (!addCurr) addList.Add(currentItem);
+				if (!listed) addList.Add(currentItem);
 			}
 
 			listServers.Items.Clear();

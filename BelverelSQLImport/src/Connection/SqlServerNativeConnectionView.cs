@@ -368,29 +368,29 @@ namespace Belverel.SQLImport.Connection
         /// </summary>
         protected void AddToServerList(string serverName)
         {
-            ArrayList n = new ArrayList();
-            n.Add(serverName);
-            foreach (string s in listServers.Items)
+            ArrayList addList = new ArrayList();
+            addList.Add(serverName);
+            foreach (string currentItem in listServers.Items)
             {
-                bool flag = false;
-                foreach (string t in n)
+                bool listed = false;
+                foreach (string currAdd in addList)
                 {
-                    if (String.Compare(s, t, true) == 0)
+                    if (String.Compare(currentItem, currAdd, true) == 0)
                     {
-                        flag = true;
+                        listed = true;
                         break;
                     }
                 }
-                if (!flag)
+                if (!listed)
                 {
-                    n.Add(s);
+                    addList.Add(currentItem);
                 }
             }
             listServers.Items.Clear();
-            n.Sort();
-            foreach (string v in n)
+            addList.Sort();
+            foreach (string serverItem in addList)
             {
-                this.listServers.Items.Add(v);
+                this.listServers.Items.Add(serverItem);
             }
         }
 
