@@ -154,9 +154,10 @@ namespace Belverel.Backup
 							{
 								try
 								{
-									using (SqlCommand cmdDevice = new System.Data.SqlClient.SqlCommand(String.Format("sp_dropdevice N'{0}', NULL", dumpDevice), database))
+									using (SqlCommand cmdDevice = new System.Data.SqlClient.SqlCommand("EXEC sp_dropdevice @devname, NULL", database))
 									{
 										cmdDevice.CommandType = CommandType.Text;
+										cmdDevice.Parameters.AddWithValue("@devname", dumpDevice);
 										cmdDevice.ExecuteNonQuery();
 									}
 								}

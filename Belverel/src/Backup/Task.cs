@@ -471,7 +471,7 @@ namespace Belverel.Backup
                                 // The type needs a public parameterless constructor and must
                                 // derive from TaskAction. Failures at this point, and in
                                 // CallStack.Add, go to the outer catch.
-                                TaskAction o = (TaskAction)Activator.CreateInstance(t, false);
+                                TaskAction action = (TaskAction)Activator.CreateInstance(t, false);
                                 // The record is added before Execute runs, so it exists even when
                                 // the action throws. It is timed by SetStart and SetEnd around the
                                 // call.
@@ -481,7 +481,7 @@ namespace Belverel.Backup
                                 try
                                 {
                                     tci.SetStart();
-                                    result = o.Execute(this);
+                                    result = action.Execute(this);
                                     tci.SetEnd(result);
 
                                     // Zero is the only value that counts as success; -1 and every
@@ -676,7 +676,6 @@ namespace Belverel.Backup
             /// protection uses the machine key and never shows UI.
             /// </summary>
             private const int CRYPTPROTECT_LOCAL_MACHINE = 0x4;
-            static IntPtr NullPtr = ((IntPtr)((int)(0)));
 
             private Store store;
 
@@ -915,7 +914,7 @@ namespace Belverel.Backup
             {
                 ps.cbSize = Marshal.SizeOf(typeof(CRYPTPROTECT_PROMPTSTRUCT));
                 ps.dwPromptFlags = 0;
-                ps.hwndApp = NullPtr;
+                ps.hwndApp = IntPtr.Zero;
                 ps.szPrompt = null;
             }
 
