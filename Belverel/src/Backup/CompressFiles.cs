@@ -43,7 +43,7 @@ namespace Belverel.Backup
 			return 0;
 		}
 
-        private void ZipDirectory(string zipFileName, string srcPath, string fileMask, bool resurse)
+        private void ZipDirectory(string zipFileName, string srcPath, string fileMask, bool recurse)
         {
 			// Deleting an existing archive first, with its read-only flag cleared, lets
 			// File.Create succeed even when the old archive is read-only.
@@ -58,7 +58,7 @@ namespace Belverel.Backup
 				{
 					// path and srcPath start out equal; path stays fixed as the root for entry
 					// names while srcPath moves down the tree.
-					ZipDirectory(zipFileName, zStream ,srcPath, srcPath, fileMask, resurse);
+					ZipDirectory(zipFileName, zStream ,srcPath, srcPath, fileMask, recurse);
 					zStream.Close();
 				}
 
@@ -66,7 +66,7 @@ namespace Belverel.Backup
 			}
 		}
 
-		private void ZipDirectory(string zipFileName, ZipOutputStream ZipStream, string path, string srcPath, string fileMask, bool resurse)
+		private void ZipDirectory(string zipFileName, ZipOutputStream ZipStream, string path, string srcPath, string fileMask, bool recurse)
 		{
 			foreach (string filePath in Directory.GetFiles(srcPath,fileMask)) 
 			{
@@ -103,11 +103,11 @@ namespace Belverel.Backup
                 }
 			}
             
-			if (resurse)
+			if (recurse)
 			{
 				foreach (string dirPath in Directory.GetDirectories(srcPath)) 
 				{
-					ZipDirectory(zipFileName, ZipStream, path, dirPath, fileMask, resurse);
+					ZipDirectory(zipFileName, ZipStream, path, dirPath, fileMask, recurse);
 				}
 			}
 		}

@@ -66,7 +66,7 @@ namespace Belverel.Backup
         /// file matching the mask, so empty or non-matching folders are not recreated;
         /// Source\a\x.bak becomes Destination\a\x.bak.
         /// </summary>
-        private void DirectoryCopy(string srcPath, string destPath, string fileMask, bool resurse)
+        private void DirectoryCopy(string srcPath, string destPath, string fileMask, bool recurse)
         {
 			foreach (string filePath in Directory.GetFiles(srcPath, fileMask)) 
 			{
@@ -78,12 +78,12 @@ namespace Belverel.Backup
                 File.Copy(filePath, Path.Combine(destPath, Path.GetFileName(filePath)), true);
 			}
 
-			if (resurse)
+			if (recurse)
 			{
 				DirectoryInfo directories = new DirectoryInfo(srcPath);
 				foreach (DirectoryInfo dirPath in directories.GetDirectories()) 
 				{
-					DirectoryCopy(Path.Combine(srcPath, dirPath.Name), Path.Combine(destPath, dirPath.Name), fileMask, resurse);
+					DirectoryCopy(Path.Combine(srcPath, dirPath.Name), Path.Combine(destPath, dirPath.Name), fileMask, recurse);
 				}
 			}
 		}

@@ -44,7 +44,7 @@ namespace Belverel.Backup
 			CryptoHelp.DecryptFile(srcFileName, dstFileName, key, ProgressCallbackDelegate);
 		}
 
-        private void DecryptDirectory(string key, string srcPath, string fileMask, bool resurse)
+        private void DecryptDirectory(string key, string srcPath, string fileMask, bool recurse)
         {
 			CryptoProgressCallBack ProgressCallbackDelegate = new CryptoProgressCallBack(ProgressCallBack);
 			
@@ -62,12 +62,12 @@ namespace Belverel.Backup
 				FileDelete(fileName);
 			}
 
-			if (resurse)
+			if (recurse)
 			{
 				DirectoryInfo directories = new DirectoryInfo(srcPath);
 				foreach (DirectoryInfo dirPath in directories.GetDirectories()) 
 				{
-					DecryptDirectory(key, Path.Combine(srcPath, dirPath.Name), fileMask, resurse);
+					DecryptDirectory(key, Path.Combine(srcPath, dirPath.Name), fileMask, recurse);
 				}
 			}
 		}

@@ -31,7 +31,7 @@ namespace Belverel.Backup
 			return 0;
 		}
 
-        private void DirectoryDelete(string srcPath, string fileMask, bool resurse)
+        private void DirectoryDelete(string srcPath, string fileMask, bool recurse)
         {
             // A folder that does not exist is skipped, not treated as an error.
             if (Directory.Exists(srcPath))
@@ -62,12 +62,12 @@ namespace Belverel.Backup
                     } while (retryCounter >= 0); 
                 }
 
-                if (resurse)
+                if (recurse)
                 {
                     DirectoryInfo directories = new DirectoryInfo(srcPath);
                     foreach (DirectoryInfo dirPath in directories.GetDirectories())
                     {
-                        DirectoryDelete(Path.Combine(srcPath, dirPath.Name), fileMask, resurse);
+                        DirectoryDelete(Path.Combine(srcPath, dirPath.Name), fileMask, recurse);
                     }
                 }
 

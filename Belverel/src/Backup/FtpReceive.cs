@@ -66,7 +66,7 @@ namespace Belverel.Backup
 		/// Lists the current remote directory with the mask. Only entries whose file name can be
 		/// parsed are downloaded.
 		/// </summary>
-		private void DirectoryCopy(FtpClient ftp, string destPath, string fileMask, bool resurse)
+		private void DirectoryCopy(FtpClient ftp, string destPath, string fileMask, bool recurse)
 		{
 			//Populate the files to copy.
 			string[] fileEntries = ftp.GetFileList(fileMask);

@@ -59,11 +59,11 @@ namespace Belverel.Backup
 			return 0;
 		}
 
-		private void DirectoryCopy(FtpClient ftp, string srcPath, string fileMask, bool resurse)
+		private void DirectoryCopy(FtpClient ftp, string srcPath, string fileMask, bool recurse)
 		{
 			// srcPath is passed with a trailing backslash, so C:\out becomes C:\out\. The recurse
 			// flag and mask are passed through unchanged.
-			ftp.UploadDirectory(srcPath + "\\",resurse, fileMask);
+			ftp.UploadDirectory(srcPath + "\\",recurse, fileMask);
 		}
 	}
 }
